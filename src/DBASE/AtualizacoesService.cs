@@ -1,4 +1,5 @@
 using Faturacao.API.V1;
+using Faturacao.ExternalServices.Domain;
 using Faturacao.Logs;
 using Faturacao.Logs.Models;
 using InovarMais.Core;

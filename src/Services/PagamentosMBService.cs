@@ -1,7 +1,5 @@
-using Faturacao.DBASE.BaseService;
 using Faturacao.DBASE.Models.Agenda;
 using Faturacao.DBASE.Models.Documentos;
-using Faturacao.DBASE.TransferObjs.ListagemMBReport;
 using Faturacao.DTOs;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.Helpers;

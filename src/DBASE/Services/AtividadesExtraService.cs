@@ -1,8 +1,6 @@
-using Faturacao.DBASE.SISO;
 using Faturacao.Helpers;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
-using InovarMais.Core.Logging;
 using ServiceStack.OrmLite;
 using SisoDb;
 using System;

@@ -1,4 +1,3 @@
-using InovarMais.Core.Logging;
 using ServiceStack.OrmLite;
 using System.Collections.Generic;
 using System.Data;

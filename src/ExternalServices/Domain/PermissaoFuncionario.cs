@@ -1,4 +1,3 @@
-using Faturacao.DBASE.Models.Mapas;
 
 namespace Faturacao.ExternalServices.Domain
 {

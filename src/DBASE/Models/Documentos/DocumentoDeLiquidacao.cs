@@ -1,6 +1,5 @@
 using System;
 using ServiceStack.DataAnnotations;
-using Faturacao.DTOs.Documentos;
 using ServiceStack.OrmLite;
 
 

@@ -1,0 +1,27 @@
+using System;
+using System.Threading;
+using Faturacao.DBASE;
+using InovarMais.Core;
+using InovarMais.Core.Shared;
+
+namespace Faturacao
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string cnn = SQL.GetConnectionString(BdItem.Faturacao);
+            using (var dbConn = SQL.Open(cnn))
+                Console.WriteLine("Base de dados pronta: " + cnn);
+            new AtualizacoesService(cnn).Run();
+            Console.WriteLine("Atualizações executadas.");
+
+            var fim = new ManualResetEventSlim(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; fim.Set(); };
+            new Thread(() => { while (Console.In.ReadLine() != null) { } fim.Set(); }) { IsBackground = true }.Start();
+            fim.Wait();
+            Console.WriteLine("A terminar.");
+            return 0;
+        }
+    }
+}
