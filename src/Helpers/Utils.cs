@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using Faturacao.ExternalServices.Domain;
+using RestSharp.Authenticators;
 
 namespace Faturacao.Helpers
 {
@@ -20,6 +23,59 @@ namespace Faturacao.Helpers
         public static bool IsNumeric(string s)
         {
             return !string.IsNullOrEmpty(s) && s.All(char.IsDigit);
+        }
+
+        public static double Arredonda(double valor, int casas)
+        {
+            return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
+        }
+
+        /// <summary>
+        /// Se há dados para chegar ao serviço de faturação
+        /// </summary>
+        public static bool TemDadosAcesso(AcessoServico acesso)
+        {
+            return acesso != null && !string.IsNullOrEmpty(acesso.WsUrl) && !string.IsNullOrEmpty(acesso.Nif);
+        }
+
+        /// <summary>
+        /// Endereço do serviço onde se fatura
+        /// </summary>
+        public static string CheckURLParaFaturar(AcessoServico acesso)
+        {
+            return acesso.WsUrl;
+        }
+
+        /// <summary>
+        /// Credenciais com que se fatura
+        /// </summary>
+        public static IAuthenticator CheckBasicAuth(AcessoServico acesso)
+        {
+            return new HttpBasicAuthenticator(acesso.Nif, acesso.Secret);
+        }
+
+        /// <summary>
+        /// Garante TLS 1.2 ou superior nas chamadas HTTPS
+        /// </summary>
+        public static void CheckTLS()
+        {
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
+        }
+
+        /// <summary>
+        /// O texto do atributo Description do valor, ou o seu nome
+        /// </summary>
+        public static string GetEnumDescription(Enum valor)
+        {
+            var campo = valor.GetType().GetField(valor.ToString());
+            var atr = campo == null ? null : (System.ComponentModel.DescriptionAttribute)Attribute.GetCustomAttribute(campo, typeof(System.ComponentModel.DescriptionAttribute));
+            return atr != null ? atr.Description : valor.ToString();
+        }
+
+        public static IEnumerable<List<T>> GetSplittedList<T>(List<T> lista, int tamanho)
+        {
+            for (int i = 0; i < lista.Count; i += tamanho)
+                yield return lista.GetRange(i, Math.Min(tamanho, lista.Count - i));
         }
 
         public static long TryLong(string s)
