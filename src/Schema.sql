@@ -74,6 +74,14 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoPendenteCC (
     ModifiedOnExternal TEXT
 );
 
+-- Local stores: agendas, documents, settings and the users tables.
+
+-- Billing web service data kept locally.
+
+-- Multibanco and MB WAY.
+
+-- SEPA direct debit.
+
 -- Tables of the models (OrmLite), by their [Alias].
 CREATE TABLE IF NOT EXISTS dbo.FATURACAO_AtividadePlanoAgenda (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
