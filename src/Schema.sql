@@ -79,6 +79,19 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoPendenteCC (
 -- Billing web service data kept locally.
 
 -- Multibanco and MB WAY.
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_MBWayPedidos (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    IDdoc TEXT COLLATE NOCASE,
+    IdPedido TEXT COLLATE NOCASE,
+    TipoDoc TEXT COLLATE NOCASE,
+    Serie TEXT COLLATE NOCASE,
+    NumDoc INTEGER,
+    Valor REAL,
+    Referencia TEXT COLLATE NOCASE,
+    Telemovel TEXT COLLATE NOCASE
+);
 
 -- SEPA direct debit.
 

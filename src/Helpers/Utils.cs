@@ -30,6 +30,11 @@ namespace Faturacao.Helpers
             return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
         }
 
+        public static decimal Arredonda(decimal valor, int casas)
+        {
+            return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
+        }
+
         /// <summary>
         /// Se há dados para chegar ao serviço de faturação
         /// </summary>

@@ -113,7 +113,7 @@ namespace Faturacao.ExternalServices.Multibanco
             // Despite its name the divisor is 100, so Taxa is a percentage: a rate of 5 on 200.00
             // gives 210.00.
             decimal valorPagampentoMBComMulta = taxaMulta == 0 ? valor : (1 + (taxaMulta / vinteeCinco)) * valor;
-            valorPagampentoMBComMulta = Helpers.Utils.Arredonda(valorPagampentoMBComMulta, 2);
+            valorPagampentoMBComMulta = Faturacao.Helpers.Utils.Arredonda(valorPagampentoMBComMulta, 2);
 
             // save
 
@@ -392,7 +392,7 @@ namespace Faturacao.ExternalServices.Multibanco
             string deStr = de.ToString("dd-MM-yyyy HH:mm:ss");
             string ateStr = ate.ToString("dd-MM-yyyy HH:mm:ss");
 
-            var client = new RestClient("https://www.ifthenpay.com");
+            var client = new RestClient(Settings.Get("IFThenpay.Url", "https://www.ifthenpay.com"));
             var request = new RestRequest("IfmbWS/IfmbWS.asmx/getPaymentsJson", Method.GET);
             request.AddQueryParameter("chavebackoffice", apikey);
             request.AddQueryParameter("entidade", entidade);

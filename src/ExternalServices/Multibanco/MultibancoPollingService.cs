@@ -1,5 +1,5 @@
 using Faturacao.DBASE.Services.Multibanco;
-using static IFThenpayAPIservice;
+using static Faturacao.ExternalServices.Multibanco.IFThenpayAPIservice;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -178,16 +178,9 @@ namespace Faturacao.ExternalServices.Multibanco
                         //    ainda estão por fazer documento.
                         if (pagamentos.Count > 0)
                         {
-                            // Distinct keeps each reference once in the lookup. Every payment
-                            // sharing a kept reference still stays in the filtered list.
-                            var referencias = pagamentos
-                                .Select(x => x.Referencia)
-                                .Distinct()
-                                .ToList();
-
                             var referenciaService = new ReferenciaMBCandidaturaService();
 
-                            var porFazerDocumento = referenciaService.GetRefenciasPorFazerDocumento(referencias);
+                            var porFazerDocumento = referenciaService.GetRefenciasPorPagar();
 
                             // Keeps only payments whose reference the service returned as still
                             // awaiting a document.

@@ -36,7 +36,7 @@ namespace Faturacao.DBASE.Services.Multibanco
                 // one, built from their default config and saved as "Automático".
                 if (!tempSaved.Exists(x => x.Servicename == tempDef.Key))
                 {
-                    var toSave           = new ConfigMultibanco(tempDef.Value.GetObjectConfigStruct(), tempDef.Key);
+                    var toSave           = new ConfigMultibanco(0, tempDef.Value.GetObjectConfigStruct(), tempDef.Key);
                     toSave.ID            = SaveConfiguracao(toSave, "Automático");
                     // Rows created here are added to the result, so callers always see one entry
                     // per registered provider.

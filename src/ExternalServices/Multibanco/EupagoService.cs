@@ -1,0 +1,11 @@
+namespace Faturacao.ExternalServices.Multibanco
+{
+    public class EupagoService : ReferenciasSemGateway<EupagoConfig>
+    {
+        public EupagoService() : base("Eupago") { }
+    }
+
+    public class EupagoConfig : ConfigChaveAPI
+    {
+    }
+}
