@@ -1,4 +1,3 @@
-using Faturacao.Domain;
 using System;
 using System.Collections.Generic;
 using System.Net;
