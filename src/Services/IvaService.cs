@@ -4,7 +4,6 @@ using System.Linq;
 using System.Data;
 
 using Faturacao.API.V1;
-using Faturacao.DBASE.Models.Financeiro;
 
 using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
 using Faturacao.ExternalServices.Domain;
