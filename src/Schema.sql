@@ -41,7 +41,11 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoDeVenda (
     CondPag TEXT COLLATE NOCASE,
     CAE TEXT COLLATE NOCASE,
     CreatedOnExternal TEXT,
-    ModifiedOnExternal TEXT
+    ModifiedOnExternal TEXT,
+    AnoEscolar TEXT COLLATE NOCASE,
+    Turma TEXT COLLATE NOCASE,
+    NotaPagamento INTEGER,
+    Incobravel INTEGER
 );
 
 CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoPendenteCC (
@@ -54,27 +58,153 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoPendenteCC (
     DeletedOn TEXT,
     Deleted INTEGER,
     ExternalIDdoc TEXT COLLATE NOCASE,
-    ValorTotal REAL,
-    TipoDoc TEXT COLLATE NOCASE,
-    TipoDocExternal TEXT COLLATE NOCASE,
-    Serie TEXT COLLATE NOCASE,
-    Numero INTEGER,
     NIFEntidade TEXT COLLATE NOCASE,
-    DataDocumento TEXT,
-    DataVencimento TEXT,
-    LinhaGuid TEXT COLLATE NOCASE,
-    Anulado INTEGER,
-    IdAgenda INTEGER,
-    NomeEntidade TEXT COLLATE NOCASE,
-    CodEntidade TEXT COLLATE NOCASE,
-    ModoPag TEXT COLLATE NOCASE,
-    CondPag TEXT COLLATE NOCASE,
-    CAE TEXT COLLATE NOCASE,
-    CreatedOnExternal TEXT,
-    ModifiedOnExternal TEXT
+    TipoDoc TEXT COLLATE NOCASE,
+    TipoDocExternal TEXT COLLATE NOCASE
 );
 
 -- Local stores: agendas, documents, settings and the users tables.
+CREATE TABLE IF NOT EXISTS dbo.Artigos (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.PlanoPagamento (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.Responsavel (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.Multa (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.PermissaoFuncionario (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.ConfiguracoesGerais (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.DocumentoObservacoes (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.FacLog (Id INTEGER PRIMARY KEY, Json TEXT);
+
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_Agenda (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    DeletedBy TEXT COLLATE NOCASE,
+    DeletedOn TEXT,
+    Deleted INTEGER,
+    AnoLetivo INTEGER,
+    IdAluno INTEGER,
+    NIF TEXT COLLATE NOCASE
+);
+
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_LinhaAgenda (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    DeletedBy TEXT COLLATE NOCASE,
+    DeletedOn TEXT,
+    Deleted INTEGER,
+    AgendaID INTEGER,
+    IdPlano INTEGER,
+    IdProduto INTEGER,
+    NomeProd TEXT COLLATE NOCASE,
+    Descricao TEXT COLLATE NOCASE,
+    Referencia TEXT COLLATE NOCASE,
+    Iva REAL,
+    DataFaturacaoEsperada TEXT,
+    Valor REAL,
+    IdResponsavel INTEGER,
+    DataAplicavel TEXT,
+    Desconto REAL,
+    IDdoc TEXT COLLATE NOCASE,
+    PrSD REAL,
+    Quantidade REAL,
+    NC INTEGER,
+    ValorNC REAL,
+    IdDocNC TEXT COLLATE NOCASE,
+    DataPrevNC TEXT,
+    LinhaNotaCredito INTEGER,
+    IdDocProForma TEXT COLLATE NOCASE,
+    DescrNC TEXT COLLATE NOCASE,
+    TxDescontoNC REAL,
+    PlanoRemovido INTEGER,
+    TipoDoc TEXT COLLATE NOCASE,
+    Serie TEXT COLLATE NOCASE,
+    ModoPag TEXT COLLATE NOCASE,
+    LinhaGuid TEXT COLLATE NOCASE,
+    DescricaoDocumento TEXT COLLATE NOCASE,
+    Obs TEXT COLLATE NOCASE,
+    PrecoUnitario REAL,
+    QuantVariavel INTEGER
+);
+
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_LinhaDocumentoDeLiquidacao (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    DeletedBy TEXT COLLATE NOCASE,
+    DeletedOn TEXT,
+    Deleted INTEGER,
+    IdLinha TEXT COLLATE NOCASE,
+    IdRecibo TEXT COLLATE NOCASE,
+    IdDocumentoDeLiquidacao INTEGER,
+    ValorRecebido REAL,
+    ValorPendente REAL,
+    TipoDocOrig TEXT COLLATE NOCASE,
+    SerieOrig TEXT COLLATE NOCASE,
+    NumDocOrig INTEGER,
+    IdDoc TEXT COLLATE NOCASE
+);
+
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoMulta (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    DeletedBy TEXT COLLATE NOCASE,
+    DeletedOn TEXT,
+    Deleted INTEGER,
+    IdDocOrigem TEXT COLLATE NOCASE,
+    IdDocMulta TEXT COLLATE NOCASE
+);
+
+CREATE TABLE IF NOT EXISTS dbo.FATURACAO_SerieConfig (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    CreatedBy TEXT COLLATE NOCASE,
+    CreatedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    DeletedBy TEXT COLLATE NOCASE,
+    DeletedOn TEXT,
+    Deleted INTEGER,
+    TipoDoc TEXT COLLATE NOCASE,
+    Serie TEXT COLLATE NOCASE,
+    MostrarNaContaCorrente INTEGER
+);
+
+-- The school's students and staff, and the users database.
+CREATE TABLE IF NOT EXISTS dbo.I_IdentAluno (PK_IdentAluno INTEGER PRIMARY KEY, Nome TEXT COLLATE NOCASE, NumeroProcesso INTEGER, NFiscal TEXT COLLATE NOCASE);
+CREATE TABLE IF NOT EXISTS dbo.D_Professor (PK_Professor INTEGER PRIMARY KEY);
+CREATE TABLE IF NOT EXISTS dbo.D_LigacaoUtilizadorProfessor (FK_Utilizador INTEGER, FK_Professor INTEGER);
+CREATE TABLE IF NOT EXISTS dbo.D_Mensagens (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Remetente TEXT COLLATE NOCASE,
+    Destinatario TEXT COLLATE NOCASE,
+    DataEnvio TEXT,
+    DataRecepcao TEXT,
+    Importancia INTEGER,
+    Assunto TEXT COLLATE NOCASE,
+    Mensagem TEXT COLLATE NOCASE,
+    Anexos TEXT COLLATE NOCASE,
+    Apagado INTEGER,
+    ApagadoDestinatario INTEGER,
+    CreatedOn TEXT,
+    CreatedBy TEXT COLLATE NOCASE,
+    ModifiedOn TEXT,
+    ModifiedBy TEXT COLLATE NOCASE,
+    Extra TEXT COLLATE NOCASE,
+    IdAgrupador INTEGER
+);
+CREATE TABLE IF NOT EXISTS dbo.utilizador (PK_Utilizador INTEGER PRIMARY KEY, Login TEXT COLLATE NOCASE, Email TEXT COLLATE NOCASE);
+CREATE TABLE IF NOT EXISTS dbo.NomesUtilizadores (FK_Utilizador INTEGER, Nome TEXT COLLATE NOCASE);
+CREATE TABLE IF NOT EXISTS dbo.Aplicacao (PK_Aplicacao INTEGER PRIMARY KEY, Nome TEXT COLLATE NOCASE);
+CREATE TABLE IF NOT EXISTS dbo.PerfilDaAplicacao (PK_PerfilDaAplicacao INTEGER PRIMARY KEY, FK_Aplicacao INTEGER, Nome TEXT COLLATE NOCASE);
+CREATE TABLE IF NOT EXISTS dbo.UtilizadorNoPerfil (FK_Utilizador INTEGER, FK_PerfilDaAplicacao INTEGER);
 
 -- Billing web service data kept locally.
 
