@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Net;
 using Faturacao.ExternalServices.Domain;
+using InovarMais.Core;
+using InovarMais.Core.Shared;
 using RestSharp.Authenticators;
 
 namespace Faturacao.Helpers
@@ -82,6 +85,33 @@ namespace Faturacao.Helpers
         {
             long v;
             return long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
+        }
+
+        /// <summary>
+        /// A lista de um lote para o IN de uma consulta: "(@in0,@in1,...)", com os valores como parâmetros
+        /// </summary>
+        public class ParametroIN
+        {
+            public string SqlIn { get; set; }
+        }
+
+        /// <summary>
+        /// Corre a consulta por lotes de ids (um IN por lote) e junta as linhas de todos numa só tabela
+        /// </summary>
+        public static DataTable QInBatched(string connectionString, IEnumerable<string> ids, Func<ParametroIN, string> sql, int tamanhoLote = 2000)
+        {
+            var res = new DataTable();
+            foreach (var lote in GetSplittedList(ids.Distinct().ToList(), tamanhoLote))
+            {
+                var ps = lote.Select((id, i) => SQL.Parameter("in" + i, id)).ToArray();
+                res.Merge(SQL.Q(connectionString, sql(new ParametroIN { SqlIn = "(" + string.Join(",", ps.Select(p => "@" + p.Name)) + ")" }), ps));
+            }
+            return res;
+        }
+
+        public static DataTable QInBatched(BdItem bdItem, IEnumerable<string> ids, Func<ParametroIN, string> sql, int tamanhoLote = 2000)
+        {
+            return QInBatched(SQL.GetConnectionString(bdItem), ids, sql, tamanhoLote);
         }
     }
 }

@@ -1,6 +1,5 @@
 using Faturacao.API.V2;
 using Faturacao.ExternalServices.Domain;
-using Faturacao.ExternalServices.WebServiceFaturacao.Documents;
 using System.Collections.Generic;
 
 namespace Faturacao.Services

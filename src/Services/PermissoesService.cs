@@ -201,13 +201,11 @@ namespace Faturacao.Services
 
         private List<Funcionario> GetFuncionarios()
         {
-            // Both lookups run before the blank connection check, so they query even when the
-            // method then returns an empty list.
-            var IdDocentes = new HashSet<int>(GetDocentes());
-            var UtilzPerfilPessoalAdministrativo = GetIdsUtilzPerfilPessoalAdministrativo();
-
             if (string.IsNullOrWhiteSpace(CnnUtilizadores))
                 return new List<Funcionario>();
+
+            var IdDocentes = new HashSet<int>(GetDocentes());
+            var UtilzPerfilPessoalAdministrativo = GetIdsUtilzPerfilPessoalAdministrativo();
 
             string QR = @"select distinct u.PK_Utilizador AS 'PK_Funcionario', nu.Nome,pda.Nome AS NomePerfil
                          from utilizador u 
