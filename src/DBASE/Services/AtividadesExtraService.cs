@@ -261,6 +261,31 @@ namespace Faturacao.DBASE.Services
             }
         }
 
+        /// <summary>
+        /// As regras de repetições de cada um dos planos dados
+        /// </summary>
+        public Dictionary<int, List<PlanoAtividadesRepeticoes>> GetDictIdPlanoAtividadesRepeticoes(List<int> fkPlanos)
+        {
+            using (IDbConnection conn = DBFactory.Open())
+            {
+                var query = conn.Where<PlanoAtividadesRepeticoes>(x => fkPlanos.Contains(x.FkPlano));
+                return query.GroupBy(x => x.FkPlano).ToDictionary(g => g.Key, g => g.ToList());
+            }
+        }
+
+        /// <summary>
+        /// As atividades do ano letivo já aplicadas (com o seu plano) na agenda de cada aluno
+        /// </summary>
+        public Dictionary<int, HashSet<int>> GetAtividadesAplicadasPorAluno(List<int> idsAlunos, int anoLetivo)
+        {
+            var atividadesAno = GetDictAtividades(anoLetivo);
+            using (IDbConnection conn = DBFactory.Open())
+            {
+                var query = conn.Where<AtividadePlanoAgenda>(x => !x.Deleted && idsAlunos.Contains(x.FkAluno) && atividadesAno.ContainsKey(x.FkAtividade));
+                return query.GroupBy(x => x.FkAluno).ToDictionary(g => g.Key, g => new HashSet<int>(g.Select(x => x.FkAtividade)));
+            }
+        }
+
         public bool DeletePlanoAtividadesRepeticoes(int id)
         {
             return Delete<PlanoAtividadesRepeticoes>(id);
