@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using Faturacao.ExternalServices.Domain;
 using RestSharp.Authenticators;
 
@@ -82,6 +85,59 @@ namespace Faturacao.Helpers
         {
             long v;
             return long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
+        }
+
+        /// <summary>
+        /// O texto de um recurso embutido no programa, procurado pelo fim do nome
+        /// </summary>
+        public static string LoadEmbeddedText(string nome, Encoding encoding)
+        {
+            var asm = typeof(Utils).Assembly;
+            string recurso = asm.GetManifestResourceNames().First(x => x.EndsWith(nome));
+            using (var r = new StreamReader(asm.GetManifestResourceStream(recurso), encoding))
+                return r.ReadToEnd();
+        }
+
+        /// <summary>
+        /// IBAN sem espaços, em maiúsculas, com os dígitos de controlo certos (módulo 97)
+        /// </summary>
+        public static bool IsValidateIBAN(string iban)
+        {
+            if (iban == null || !Regex.IsMatch(iban, "^[A-Z]{2}[0-9]{2}[A-Z0-9]{11,30}$")) return false;
+            return Modulo97(iban.Substring(4) + iban.Substring(0, 4)) == 1;
+        }
+
+        public static bool IsValidSwift(string bic)
+        {
+            return bic != null && Regex.IsMatch(bic, "^[A-Z]{6}[A-Z2-9][A-NP-Z0-9]([A-Z0-9]{3})?$");
+        }
+
+        /// <summary>
+        /// O IBAN dedicado a um aluno: o nº de processo nos últimos dígitos da conta do IBAN base
+        /// (país, controlo e NIB de 21 dígitos), com os dígitos de controlo do NIB e do IBAN refeitos
+        /// </summary>
+        public static string CalculaIBAN_Dedicado(string ibanBase, string numeroProcesso)
+        {
+            if (ibanBase == null || ibanBase.Length != 25 || !IsNumeric(numeroProcesso) || numeroProcesso.Length > 11) return "";
+            string conta = ibanBase.Substring(4, 19 - numeroProcesso.Length) + numeroProcesso;
+            string nib = conta + (98 - Modulo97(conta + "00")).ToString("00");
+            return ibanBase.Substring(0, 2) + (98 - Modulo97(nib + ibanBase.Substring(0, 2) + "00")).ToString("00") + nib;
+        }
+
+        public static bool IBAN_Dedicado_Valido(string iban)
+        {
+            return IsValidateIBAN(iban) && iban.Length == 25 && Modulo97(iban.Substring(4)) == 1;
+        }
+
+        /// <summary>
+        /// Resto da divisão por 97 do número em que cada letra vale 10 a 35
+        /// </summary>
+        private static int Modulo97(string s)
+        {
+            int resto = 0;
+            foreach (char c in s)
+                resto = char.IsDigit(c) ? (resto * 10 + c - '0') % 97 : (resto * 100 + c - 'A' + 10) % 97;
+            return resto;
         }
     }
 }
