@@ -1,12 +1,11 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using Faturacao.Helpers;
-using Faturacao.DBASE.Models.RecebimentosCobrancas;
 using ServiceStack;
-using Faturacao.DBASE.Services.Agendas;
 
 namespace Faturacao.Services
 {
@@ -64,6 +63,7 @@ namespace Faturacao.Services
             // Files that have a DTD do not fail on it; the DTD is skipped.
             settings.DtdProcessing = DtdProcessing.Ignore;
             settings.ValidationType = ValidationType.Schema;
+            settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
             settings.ValidationEventHandler += new ValidationEventHandler(SettingsValidationEventHandler);
 
             // This reader is never disposed, so the file stays open until it is collected.
@@ -93,6 +93,7 @@ namespace Faturacao.Services
             // Add the schema to the collection.
             settings.Schemas.Add("urn:iso:std:iso:20022:tech:xsd:pain.008.001.02", MyXmlReader);
             settings.ValidationType = ValidationType.Schema;
+            settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
             settings.ValidationEventHandler += new ValidationEventHandler(SettingsValidationEventHandler);
 
             XmlDocument MyXml = new XmlDocument();
@@ -100,10 +101,7 @@ namespace Faturacao.Services
             // before the event is raised.
             MyXml.LoadXml(Xml);
 
-            XmlReader MyValReader = new XmlNodeReader(MyXml);
-            // Validation runs over the already-parsed DOM, so the line numbers reported may not
-            // match the source text.
-            MyValReader = XmlReader.Create(MyValReader, settings);
+            XmlReader MyValReader = XmlReader.Create(new StringReader(Xml), settings);
 
             // Parse the XML using XmlReader.
             while (MyValReader.Read())
