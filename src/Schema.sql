@@ -81,6 +81,10 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_DocumentoPendenteCC (
 -- Multibanco and MB WAY.
 
 -- SEPA direct debit.
+CREATE TABLE IF NOT EXISTS dbo.Mandatos (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.DadosCredor (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.RemessaBancaria (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.FicheiroSEPA (Id INTEGER PRIMARY KEY, Json TEXT);
 
 -- Tables of the models (OrmLite), by their [Alias].
 CREATE TABLE IF NOT EXISTS dbo.FATURACAO_AtividadePlanoAgenda (
