@@ -5,6 +5,7 @@ namespace Faturacao.ExternalServices.Domain
     /// </summary>
     public class Familias
     {
+        public int Id { get; set; }
         public string Familia { get; set; }
         public string Descricao { get; set; }
 
@@ -18,6 +19,7 @@ namespace Faturacao.ExternalServices.Domain
     /// </summary>
     public class SubFamilias
     {
+        public int Id { get; set; }
         public string Familia { get; set; }
         public string SubFamilia { get; set; }
         public string Descricao { get; set; }

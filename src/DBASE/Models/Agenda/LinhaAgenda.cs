@@ -1,4 +1,5 @@
 using System;
+using Faturacao.ExternalServices.Domain;
 using ServiceStack.DataAnnotations;
 using ServiceStack.OrmLite;
 
@@ -118,6 +119,14 @@ namespace Faturacao.DBASE.Models.Agenda
         {
             PrSD = PrecoUnitario * Quantidade * percentagem / 100;
             Valor = PrSD * (1 - Desconto / 100);
+        }
+
+        /// <summary>
+        /// A linha do documento que fatura esta linha, com a referência dada
+        /// </summary>
+        public LinhasDocumento ConvertLinhaDocumento(string referencia, bool linhaComentario)
+        {
+            return new LinhasDocumento(referencia, Descricao, PrecoUnitario, Iva, Desconto, Quantidade, QuantVariavel, Valor) { LinhaComentario = linhaComentario };
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Faturacao.API.V1;
 using Faturacao.DBASE.Models.Agenda;
+using Faturacao.DBASE.Models.Documentos;
 using Faturacao.ExternalServices.Domain;
 using ServiceStack.OrmLite;
 
@@ -157,6 +158,42 @@ namespace Faturacao.DBASE.Services.Agendas
                 }
                 return agenda;
             }
+        }
+
+        /// <summary>
+        /// As notas de crédito a emitir na data para as linhas da agenda marcadas com NC, faturadas e ainda sem nota:
+        /// uma por documento de venda de origem dado (não anulado nem terminado), ao mesmo cliente, com o valor de
+        /// nota de crédito de cada linha e a série do plano para o tipo de documento
+        /// </summary>
+        public IEnumerable<Documento> GeraNotasCreditoProcessar(AcessoServico acesso, Dictionary<int, PlanoPagamento> dicPlanos, DateTime dataDocumento,
+            Dictionary<string, EstadoDocumento> dicEstados, Dictionary<string, DocumentoDeVenda> dicDocs, Agenda agenda, List<LinhaAgenda> linhas, string serie, string tipoDoc)
+        {
+            var res = new List<Documento>();
+            var porFazer = linhas.FindAll(x => x.NC && string.IsNullOrWhiteSpace(x.IdDocNC) && !string.IsNullOrWhiteSpace(x.IDdoc)
+                && dicDocs.ContainsKey(x.IDdoc) && !dicEstados.ContainsKey(x.IDdoc) && x.DataPrevNC.Date <= dataDocumento.Date);
+            foreach (var porDoc in porFazer.GroupBy(x => x.IDdoc))
+            {
+                DocumentoDeVenda origem = dicDocs[porDoc.Key];
+                int idPlano = porDoc.First().IdPlano;
+                var doc = new Documento();
+                doc.Cliente = new DadosCliente { Nome = origem.NomeEntidade, Nif = origem.NIFEntidade, CodEntidade = origem.CodEntidade };
+                doc.TipoDocumento = tipoDoc;
+                doc.Serie = dicPlanos.ContainsKey(idPlano) ? dicPlanos[idPlano].EscolheSeriePlano(tipoDoc, serie) : serie;
+                doc.AnoEconomico = agenda.AnoLetivo.ToString();
+                doc.DataDoc = doc.DataVencimento = dataDocumento;
+                doc.RefIdAgenda = agenda.ID;
+                doc.Obs = "Ref.Doc. " + origem.GetDescricaoDoc();
+                foreach (var linha in porDoc)
+                {
+                    var linhaDoc = linha.ConvertLinhaDocumento(linha.Referencia, false);
+                    linhaDoc.Quantidade = 1;
+                    linhaDoc.PrecoUnitario = linhaDoc.Valor = linha.ValorNC;
+                    doc.LinhasDoc.Add(linhaDoc);
+                }
+                doc.TotalDocumento = doc.LinhasDoc.Sum(x => x.Valor);
+                res.Add(doc);
+            }
+            return res;
         }
 
         private void CriaLinhaPlano(Agenda agenda, int idPlano, LinhasPlano li, int idResponsavel, double percentagem, string utilizador)
