@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Faturacao.DBASE;
+using Faturacao.ExternalServices.Multibanco;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
 
@@ -16,10 +18,16 @@ namespace Faturacao
             new AtualizacoesService(cnn).Run();
             Console.WriteLine("Atualizações executadas.");
 
+            MultibancoAutoStart.PagamentosRecebidos += pagamentos => Console.WriteLine("Pagamentos Multibanco recebidos: "
+                + string.Join(", ", pagamentos.Select(p => p.Referencia + " " + p.Valor + " EUR em " + p.DtHrPagamento)));
+            MultibancoAutoStart.Init();
+            Console.WriteLine("Consulta de pagamentos Multibanco iniciada.");
+
             var fim = new ManualResetEventSlim(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; fim.Set(); };
             new Thread(() => { while (Console.In.ReadLine() != null) { } fim.Set(); }) { IsBackground = true }.Start();
             fim.Wait();
+            MultibancoAutoStart.Shutdown();
             Console.WriteLine("A terminar.");
             return 0;
         }
