@@ -393,7 +393,7 @@ namespace Servidores
                 linhas.AddRange(Linhas(d).Select(l => S(l, "Referencia") + " " + S(l, "Descricao") + " " + N(l, "Valor").ToString("0.00")));
                 linhas.AddRange((d["Liquidacoes"] ?? new JArray()).Select(l => "Liquida " + Nome(e.Documento(S(l, "IdDoc"))) + " " + N(l, "ValorRecebido").ToString("0.00")));
                 linhas.Add("Total: " + N(d, "TotalDocumento").ToString("0.00"));
-                if (ctx.Request.Query["iban"] != "") linhas.Add("IBAN: " + ctx.Request.Query["iban"]);
+                if (ctx.Request.Query["iban"].ToString() != "") linhas.Add("IBAN: " + ctx.Request.Query["iban"]);
                 return Ok(Convert.ToBase64String(Pdf(linhas)));
             });
 
