@@ -7,7 +7,6 @@ using Faturacao.DTOs;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao;
 using Faturacao.Helpers;
-using Faturacao.Models;
 using InovarMais.Core.Extensions.Data;
 using System.Data;
 using Faturacao.ExternalServices.WebServiceFaturacao.Clientes;
@@ -221,9 +220,8 @@ namespace Faturacao.Services
                 foreach (var itemExtrato in listaExtratoParaTratar)
                 {
 
-                    // Documents handled by the previous transfer are removed here, so a later
-                    // transfer for the same student moves on to them only when the list has not
-                    // already been emptied.
+                    // Documents the previous transfer reached are removed here, so a later transfer
+                    // for the same student moves on to the next ones.
                     if(documentosTratados.Count > 0)
                     {
                         foreach (var itemRemov in documentosTratados)
@@ -263,6 +261,9 @@ namespace Faturacao.Services
 
                     foreach (var clientePendente in documentosCliente)
                     {
+                        // The transfer is used up: the invoices left wait for the next one.
+                        if (itemExtrato.MontanteRestante <= 0) break;
+
                         ExtratoBancario extratoNovo = new ExtratoBancario(itemExtrato.DataLancamento, itemExtrato.DataValor, itemExtrato.Descricao, itemExtrato.Montante, itemExtrato.SaldoCont, itemExtrato.Moeda, itemExtrato.Notas, itemExtrato.Tratado);
 
               
@@ -281,8 +282,7 @@ namespace Faturacao.Services
 
 
                         // The remainder can go negative. For example, 50 against 80 pending leaves
-                        // -30, and later invoices in the same pass then compute with that negative
-                        // value.
+                        // -30, which ends this transfer's pass.
                         double r = Utils.Arredonda(itemExtrato.MontanteRestante - clientePendente.Pendente, 2);
                         itemExtrato.MontanteRestante = r;
                         extratoNovo.MontanteRestante = r;

@@ -1,9 +1,7 @@
 using Faturacao.API.V1;
-using Faturacao.DBASE.Models.Enterprise;
-using Faturacao.DBASE.Models.Financeiro;
+using Faturacao.Classes;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao.Produtos;
-using Faturacao.ExternalServices.WebServiceFaturacao.TabelasApoio;
 using InovarMais.Core;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Data;
 using Faturacao.API.V1;
+using Faturacao.Classes;
+using Faturacao.ExternalServices;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.Services;
 using Newtonsoft.Json.Linq;
@@ -69,6 +72,80 @@ namespace Faturacao.Tests
 
             Assert.Empty(new IvaService().GetListaTaxaIva(Cnn));
             Assert.Equal(0, new IvaService().GetDTTaxasIva(Cnn).Rows.Count);
+        }
+
+        static JObject Doc(string id, string tipo, int numero, string data, string codEntidade, string nif, double total, string referencia = "PR0001")
+        {
+            return new JObject
+            {
+                ["IDdoc"] = id, ["TipoDocumento"] = tipo, ["Serie"] = "2025", ["Numero"] = numero, ["DataDoc"] = DateTime.Parse(data), ["DataVencimento"] = DateTime.Parse(data),
+                ["Cliente"] = new JObject { ["CodEntidade"] = codEntidade, ["Nome"] = "Cliente " + codEntidade, ["Nif"] = nif },
+                ["LinhasDoc"] = new JArray { new JObject { ["Referencia"] = referencia, ["Descricao"] = "Propina", ["Quantidade"] = 1, ["Valor"] = total } },
+                ["TotalDocumento"] = total
+            };
+        }
+
+        [Fact]
+        public void Produtos_EnviaOsProdutosAtivosEDizOsQueNaoEntraram()
+        {
+            Servico.Familias.Add(new JObject { ["Familia"] = "PROP", ["Descricao"] = "Propinas" });
+            using (var sessao = new Faturacao.DAL.DB(Cnn).GetSession())
+            {
+                sessao.Insert(new Artigos { Referencia = "PR0001", Descricao = "Propina mensal", Familia = "PROP", Preco = 150 });
+                sessao.Insert(new Artigos { Referencia = "PR0009", Descricao = "Seguro", Familia = "SEG", Preco = 20 });
+                sessao.Insert(new Artigos { Referencia = "PR0003", Descricao = "Visita", Familia = "PROP", Anulado = true });
+            }
+
+            var erros = new ProdutosService(Cnn).CriaProdutosNoPrimavera();
+
+            Assert.Equal(new List<string> { "O artigo PR0009 tem a família SEG, que não existe" }, erros);
+            Assert.Equal(new[] { "PR0001" }, Servico.Artigos.Select(a => (string)a["Referencia"]));
+            Assert.Equal(150, (double)Servico.Artigos[0]["Preco"]);
+        }
+
+        [Fact]
+        public void Produtos_EnderecoDoServicoInvalidoDaSoOAviso()
+        {
+            Acesso.WsUrl = "servidor-da-faturacao";
+            new AcessoAoServico(Cnn).Save(Acesso);
+
+            var erros = new ProdutosService(Cnn).CriaProdutosNoPrimavera(new List<Artigos> { new Artigos { Referencia = "PR0001", Descricao = "Propina" } });
+
+            Assert.Single(erros);
+            Assert.Contains("Diversos->Faturação->Serviços Externos", erros[0]);
+        }
+
+        [Fact]
+        public void ExtratoBancario_TransferenciasPagamAsFaturasMaisAntigasDoProcesso()
+        {
+            Acesso.TipoDocs.Add(new ConfigTipoDoc("FA", "FAC", "Fatura", "2025", ModuloFaturacao.Vendas, TipoDoc.Fatura, "D", true));
+            Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C1", ["Nome"] = "Ana", ["Nif"] = "245678901", ["NumProcesso"] = "1021" });
+            Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C2", ["Nome"] = "Rui", ["Nif"] = "256789012", ["NumProcesso"] = "1034" });
+            Servico.Documentos.AddRange(new[]
+            {
+                Doc("fa2", "FA", 2, "2025-10-01", "C1", "245678901", 40), Doc("fa1", "FA", 1, "2025-09-01", "C1", "245678901", 80),
+                Doc("fr1", "FR", 1, "2025-08-01", "C1", "245678901", 10), Doc("fa3", "FA", 3, "2025-09-01", "C2", "256789012", 200)
+            });
+            var dt = new DataTable();
+            for (int i = 0; i < 8; i++) dt.Columns.Add("C" + i, typeof(string));
+            dt.Rows.Add("Extrato de conta", "", "", "", "", "", "", "");
+            dt.Rows.Add("Data Lançamento", "Data Valor", "Descrição", "Montante", "Saldo", "Moeda", "Notas", "Tratado");
+            dt.Rows.Add("2025-11-05", "2025-11-05", "TRF IBAN DIGITAL REF. 0001021.", "50.00", "1050.00", "EUR", "", "Não");
+            dt.Rows.Add("2025-11-06", "2025-11-06", "TRF IBAN DIGITAL REF. 1021", "40.00", "1090.00", "EUR", "", "");
+            dt.Rows.Add("2025-11-06", "2025-11-06", "TRF IBAN DIGITAL REF. 9999", "15.00", "1105.00", "EUR", "", "");
+            dt.Rows.Add("2025-11-07", "2025-11-07", "TRF IBAN DIGITAL REF. 1034", "200.00", "1305.00", "EUR", "", "Sim");
+            dt.Rows.Add("2025-11-07", "2025-11-07", "COMPRA CARTAO 1034", "5.00", "1300.00", "EUR", "", "");
+            dt.Rows.Add("2025-12-01", "2025-12-01", "TRF IBAN DIGITAL REF. 1034", "200.00", "1500.00", "EUR", "", "");
+            var srv = new ExtratoBancarioService();
+            DateTime de = new DateTime(2025, 11, 1), ate = new DateTime(2025, 11, 30);
+
+            Assert.Equal(new[] { 50.0, 40.0, 15.0 }, srv.RecolheDadosDoExcel(dt, de, ate).Select(x => x.Montante));
+
+            var recibos = srv.GetListaPagamentosParaRecibo(de, ate, Acesso, dt);
+            Assert.Equal(new[] { "1021|fa1|50.00", "1021|fa2|40.00", "9999||0.00" }, recibos.Select(x => x.Processo + "|" + x.IDDocumento + "|" + x.Valor));
+            Assert.Equal(50m, recibos[0].DocumentoPrimavera.ValorPagar);
+            Assert.Equal("FA 2025/1", recibos[0].Documento);
+            Assert.Equal("05-11-2025", recibos[0].DataPagamento);
         }
     }
 }

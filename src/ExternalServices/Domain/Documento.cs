@@ -84,12 +84,19 @@ namespace Faturacao.ExternalServices.Domain
         }
 
         /// <summary>
-        /// Dá ao documento o guid com que se confirma depois, no sistema de faturação, que foi criado
+        /// Dá ao documento e às linhas os guids com que se confirma depois, no sistema de faturação, que foi
+        /// criado; os das linhas ficam nas linhas da agenda
         /// </summary>
         public void AtribuiDadosDocumentoParaVerificacao()
         {
             if (string.IsNullOrEmpty(DocGuid))
                 DocGuid = Guid.NewGuid().ToString();
+            foreach (var l in LinhasDoc.FindAll(x => x.RefLinhaAgenda != null))
+            {
+                if (string.IsNullOrEmpty(l.RefLinhaAgenda.LinhaGuid))
+                    l.RefLinhaAgenda.LinhaGuid = Guid.NewGuid().ToString();
+                l.LinhaGuid = l.RefLinhaAgenda.LinhaGuid;
+            }
         }
     }
 }

@@ -1,3 +1,6 @@
+using Faturacao.DBASE.Models.Agenda;
+using Newtonsoft.Json;
+
 namespace Faturacao.ExternalServices.Domain
 {
     /// <summary>
@@ -19,6 +22,12 @@ namespace Faturacao.ExternalServices.Domain
         /// Linha só de texto, sem artigo nem valor
         /// </summary>
         public bool LinhaComentario { get; set; }
+        public string LinhaGuid { get; set; }
+        /// <summary>
+        /// A linha da agenda de onde veio (não vai para o serviço)
+        /// </summary>
+        [JsonIgnore]
+        public LinhaAgenda RefLinhaAgenda { get; set; }
 
         public LinhasDocumento()
         {
