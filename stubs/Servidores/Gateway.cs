@@ -53,6 +53,9 @@ namespace Servidores
                 Pagamentos = dados?["pagamentos"]?.ToObject<List<Pagamento>>() ?? new List<Pagamento>();
                 MBWayPagos = dados?["mbwayPagos"]?.ToObject<List<string>>() ?? new List<string>();
                 PedidosMBWay = new List<PedidoMBWay>();
+                // a payment given without its time was made as the run began
+                foreach (var p in Pagamentos.Where(p => string.IsNullOrEmpty(p.DtHrPagamento)))
+                    p.DtHrPagamento = DateTime.Now.ToString(FormatoData, CultureInfo.InvariantCulture);
             }
         }
 
