@@ -26,12 +26,12 @@ namespace Faturacao.Tests
         }
 
         /// <summary>Nova base de dados com a configuração do IFThenPay guardada.</summary>
-        private static string ComConfiguracao(bool ativa = true)
+        private static string ComConfiguracao()
         {
             string cnn = BaseDados.Nova();
             ConfigMultibancoService.DefaultServices = null;
             var conf = new IFTHENPAYConfigNew { Entidade = "11111", Subentidade = "222", APIKey = "CHAVE", Entidade2 = "11111", Subentidade2 = "333" };
-            new ConfigMultibancoService().SaveConfiguracao(new ConfigMultibanco(0, conf, "IFThenPay") { Ativo = ativa }, "teste");
+            new ConfigMultibancoService().SaveConfiguracao(new ConfigMultibanco(0, conf, "IFThenPay") { Ativo = true }, "teste");
             return cnn;
         }
 
