@@ -4,6 +4,9 @@
 -- Document store: one table per document type, with its id and its JSON.
 CREATE TABLE IF NOT EXISTS dbo.AcessoServico (Id INTEGER PRIMARY KEY, Json TEXT);
 CREATE TABLE IF NOT EXISTS dbo.IFTHENPAYConfig (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.EmissaoFaturaRecibo (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.EmissaoPendente (Id INTEGER PRIMARY KEY, Json TEXT);
+CREATE TABLE IF NOT EXISTS dbo.EnvioDeEmail (Id INTEGER PRIMARY KEY, Json TEXT);
 
 -- School management tables that the billing reads.
 CREATE TABLE IF NOT EXISTS dbo.AtividadeExtra (

@@ -31,7 +31,7 @@ namespace Faturacao.Helpers
             return !string.IsNullOrEmpty(s) && s.All(char.IsDigit);
         }
 
-        public static double Arredonda(double valor, int casas)
+        public static double Arredonda(this double valor, int casas)
         {
             return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
         }

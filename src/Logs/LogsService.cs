@@ -1,7 +1,12 @@
+using System.Collections.Generic;
 using System.Data;
+using Faturacao.DAL;
 using Faturacao.DBASE;
 using Faturacao.Logs.Models;
+using InovarMais.Core;
+using InovarMais.Core.Shared;
 using ServiceStack.OrmLite;
+using SisoDb;
 
 namespace Faturacao.Logs
 {
@@ -26,6 +31,30 @@ namespace Faturacao.Logs
                 Descricao = descricao,
                 Categoria = categoria
             }, idUtilizador);
+        }
+    
+        /// <summary>
+        /// Registos de emissão de documentos
+        /// </summary>
+        public IEnumerable<EmissaoFaturaRecibo> ReadAll()
+        {
+            return Le<EmissaoFaturaRecibo>();
+        }
+
+        public IEnumerable<EmissaoPendente> GetEmissaoPendentes()
+        {
+            return Le<EmissaoPendente>();
+        }
+
+        public IEnumerable<EnvioDeEmail> ReadAllEnvioDeEmail()
+        {
+            return Le<EnvioDeEmail>();
+        }
+
+        private static List<T> Le<T>() where T : class
+        {
+            using (ISession session = new DB(SQL.GetConnectionString(BdItem.Faturacao)).GetSession())
+                return session.Query<T>().ToList();
         }
     }
 }

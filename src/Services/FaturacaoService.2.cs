@@ -1,7 +1,5 @@
 using Faturacao.API.V1;
-using Faturacao.DBASE.Models.Campanhas;
 using Faturacao.Helpers;
-using Faturacao.Services.Documentos;
 using RestSharp;
 using RestSharp.Authenticators;
 using System;
@@ -16,15 +14,7 @@ using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao;
 using Faturacao.DBASE.Models.Documentos;
 using Faturacao.DBASE.Models.Multibanco;
-using Faturacao.ExternalServices.Domain.ApiParceriasSIGE;
-using Auth = Faturacao.ExternalServices.Domain.ApiParceriasSIGE.Auth;
-using Faturacao.ExternalServices.Cloud;
-using Faturacao.DBASE.Models.KnownError;
-using Faturacao.API.V1.TaskModel;
 using Faturacao.DBASE.Services;
-using Faturacao.DBASE.Models.Relatorios;
-using Faturacao.API.V1.CommonService;
-using Faturacao.ExternalServices.Domain.WSInovar22;
 
 namespace Faturacao.Services
 {
@@ -122,7 +112,6 @@ namespace Faturacao.Services
             }
         }
 
-        public static HashSet<string> hClientesVerPorCodigo;
 
         public bool DocumentoPertenceAoAluno(string cnnIdent, int alunoId, string idDocumento)
         {

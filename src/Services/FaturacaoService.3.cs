@@ -1,3 +1,4 @@
+using Faturacao.Classes;
 using Faturacao.API.V1;
 using Faturacao.API.V2;
 using Faturacao.DBASE.Models.Agenda;
@@ -10,16 +11,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ServiceStack;
 using System.IO;
-using Faturacao.ExternalServices.Domain.ViewModels;
 using Faturacao.DBASE.Services.Financeiro;
 using ServiceStack.Data;
-using ManageExcel;
-using static Faturacao.Helpers.WinAPImb;
 using ServiceStack.DataAnnotations;
 using System.Data;
 using InovarMais.Core;
 using ServiceStack.OrmLite;
-using Faturacao.API.V1.Interfaces;
 
 namespace Faturacao.Services
 {

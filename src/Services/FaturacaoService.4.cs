@@ -3,29 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Faturacao.API.V2;
-using Faturacao.Clients;
-using Faturacao.Core.Helpers;
-using Faturacao.Core.IServices.Entities;
 using Faturacao.DBASE.Services.Documentos;
-using Faturacao.DBASE.Services.Entities.Repositories;
-using Faturacao.DBASE.Services.Services.Entities;
-using Faturacao.Domain.RulesFile.Exceptions;
-using Faturacao.Domain.RulesFile.JSON.CgeJSON;
-using Faturacao.Domain.RulesFile.JSON.DocumentoJson;
 using Faturacao.ExternalServices.WebServiceFaturacao.SAGE;
 using Faturacao.Helpers;
-using ManageExcel;
 using Newtonsoft.Json;
 using RestSharp.Extensions;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
-using Faturacao.DBASE.Models.Comercial;
-using Faturacao.DBASE.Services.Comercial;
 using AcessoAoServico = Faturacao.API.V1.AcessoAoServico;
-using ConfigWs = Faturacao.DBASE.Models.Config.ConfigWs;
-using Entidade = Faturacao.ExternalServices.Domain.Entidade;
-using Faturacao.Facturacao.Services.Interfaces;
-using Faturacao.Facturacao.Services;
 
 namespace Faturacao.Services
 {

@@ -2,28 +2,18 @@ using Faturacao.API.V1;
 using Faturacao.DBASE.Models.Documentos;
 using Faturacao.DBASE.Services.Agendas;
 using Faturacao.DBASE.Services.Documentos;
-using Faturacao.Domain.Models.Periodos;
 using Faturacao.ExternalServices;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
 using Faturacao.Helpers;
 using Faturacao.Logs;
 using Faturacao.Logs.Models;
-using Faturacao.Models;
-using Faturacao.Services.Documentos;
-using Faturacao.Services.Documentos.Responses;
-using Faturacao.TOConline;
-using InovarMais.Core.Configuracoes;
-using InovarMais.Core.Log;
-using InovarMais.Enums;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using TOCWebApp.Models;
-using static Faturacao.Services.Documentos.AgregacaoFaturasEmailService;
 
 namespace Faturacao.Services
 {

@@ -8,7 +8,6 @@ using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
 using Faturacao.ExternalServices.WebServiceFaturacao.Primavera;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
-using SisoDb.Shared;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -1,63 +1,26 @@
-using Faturacao.Constants;
 using Faturacao.DBASE.Models;
 using Faturacao.Services;
-using MilaLia.Core.Extensions.Data;
-using MilaLia.Core.Shared.V2;
-using SisoDb.Resources;
+using InovarMais.Core.Extensions.Data;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ManageExcel;
 using System.Data.OleDb;
-using Faturacao.Code.Items;
 using Faturacao.ExternalServices.Domain;
 using ServiceStack.Text;
 using Faturacao.DBASE.Services;
 using Faturacao.DTOs;
 using Faturacao.API.V1;
 using Faturacao.Helpers;
-using MilaLia.Core.Mails;
-using MilaLia.Core;
-using Faturacao.ExternalServices.APIInstituicao;
-using Faturacao.NAV.Mapper;
-using Faturacao.Items;
+using InovarMais.Core;
 using Newtonsoft.Json;
-using Core = MilaLia.Core;
-using MilaLia.Core.Shared;
-using MilaLia.Core.Extensions;
-using Faturacao.Models;
-using Faturacao.Models.DTOs;
-using Faturacao.API.v1.Contasync;
-using Faturacao.ExternalServices.AgnoSoft.SyncRules;
-using Faturacao.ExternalServices.LuandaContabilidade;
-using Faturacao.ExternalServices.LuandaContabilidade.Models.Regras;
-using NPOI.HSSF.Util;
-using static Faturacao.API.V1.Carrinhos;
-using static Faturacao.V1.Services.DocumentoService;
-using Faturacao.Services.Queue;
-using static Faturacao.API.V1.Documentos;
-using Documentos = Faturacao.API.V1.Documentos;
+using Core = InovarMais.Core;
+using InovarMais.Core.Shared;
+using InovarMais.Core.Extensions;
 using static Faturacao.API.V1.PlanosDePagamento;
-using Faturacao.Documentos;
-using Faturacao.Services.Documento;
-using Faturacao.ExternalServices.AtividadeAgnosoft.Models;
-using Faturacao.ExternalServices.WebServiceFaturacao.AtividadeAgnoSoft;
 using System.Data.SqlClient;
-using static Faturacao.Code.Config.Enums;
 using System.Dynamic;
 using Faturacao.ExternalServices.WebServiceFaturacao.Primavera;
-using Faturacao.Code.Apis.AtividadeExtraApi;
-using Faturacao.Code.Apis.WebHookApi;
-using Faturacao.Code.CertificadoDigital;
-using Faturacao.Code.Config;
-using Faturacao.Code.SoftwareCertification;
-using Faturacao.Code.SyncRules;
-using Faturacao.Code.ValidaDocumentosWS;
-using Faturacao.DBASE.Contexts;
-using Faturacao.DBASE.Services.Contasync.V2;
-using Faturacao.ExternalServices.APIInstituicao.Models;
-using Faturacao.ExternalServices.WebServiceFaturacao.Primavera.DoubleEntry;
 
 namespace Faturacao.Services
 {
@@ -117,7 +80,7 @@ namespace Faturacao.Services
             if (dcIdAlunoAtiv.Count == 0) return result;
 
             var serAE = new AtividadesExtraService();
-            var strCon = MilaLia.Core.SQL.GetConnectionString(BdItem.Faturacao);
+            var strCon = InovarMais.Core.SQL.GetConnectionString(BdItem.Faturacao);
             var serPlanos = new PlanosDePagamento(strCon);
 
             var dcJaAplicadas = serAE.GetAtividadesAplicadasPorAluno(dcIdAlunoAtiv.Keys.ToList(), anoLetivo);
@@ -272,10 +235,10 @@ namespace Faturacao.Services
             var result = new Dictionary<int, string>();
             if (idsAlunos.Count == 0) return result;
 
-            var strCon = MilaLia.Core.SQL.GetConnectionString(BdItem.Faturacao);
+            var strCon = InovarMais.Core.SQL.GetConnectionString(BdItem.Faturacao);
             string q = "SELECT PK_IdentAluno, NFISCAL FROM I_IdentAluno WHERE PK_IdentAluno IN " +
                        Faturacao.Helpers.Utils.BuildIN(idsAlunos, "");
-            var dt = MilaLia.Core.SQL.Q(strCon, q, MilaLia.Core.SQL.EmptyParam);
+            var dt = InovarMais.Core.SQL.Q(strCon, q, InovarMais.Core.SQL.EmptyParam);
 
             foreach (DataRow r in dt.Rows)
             {
@@ -298,7 +261,7 @@ namespace Faturacao.Services
             var todas = dcIdAlunoAtiv.Values.SelectMany(x => x);
             var planosDistintos = todas.Select(x => x.FkPlano).Distinct().ToList();
 
-            string query = MilaLia.Core.SQL.GetConnectionString(BdItem.Faturacao);
+            string query = InovarMais.Core.SQL.GetConnectionString(BdItem.Faturacao);
             var serMAT = new PlanosDePagamento(query);
             var serAE = new AtividadesExtraService();
 

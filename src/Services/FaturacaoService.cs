@@ -1,33 +1,23 @@
+using Faturacao.Classes;
 using Faturacao.API.V1;
-using Faturacao.API.V1.models;
-using Faturacao.API.V1.models.produtos;
 using Faturacao.DBASE.Services.Agendas;
-using Faturacao.DBASE.Services.Clientes;
 using Faturacao.DBASE.Services.Documentos;
-using Faturacao.DBASE.Services.Gerais;
 using Faturacao.ExternalServices;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.Multibanco;
 using Faturacao.ExternalServices.WebServiceFaturacao;
 using Faturacao.ExternalServices.WebServiceFaturacao.Clientes;
 using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
-using Faturacao.Faturacao_DBASE.Services.Documentos;
-using Faturacaoo.DBASE.Models.Documentos;
-using Faturacaoo.DBASE.Models.Gerais;
-using Faturacaoo.DBASE.Models.Gerais.enums;
-using Faturacaoo.DBASE.Services.Documentos;
-using Faturacaoo.DBASE.Services.Gerais;
+using Faturacao.DBASE.Models.Documentos;
+using Faturacao.DBASE.Models.Gerais.enums;
+using Faturacao.DBASE.Services.Documentos;
 using InovarMais.Core;
 using Newtonsoft.Json;
 using RestSharp;
-using Servicos.ExternalServices.WebServices.InovarAlunos;
-using Servicos.ExternalServices.WebServices.InovarApi;
-using Servicos.ExternalServices.WebServices.InovarApi.models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using static Faturacaoo.DBASE.Models.Gerais.enums.EnumsTiposDocumentos;
 
 namespace Faturacao.Services
 {
@@ -593,7 +583,7 @@ namespace Faturacao.Services
             if (doc.Dados != null)
             {
                 Faturacao.DBASE.Services.Multibanco.ReferenciaMBCandidaturaService referenciaMBCandidaturaService = new DBASE.Services.Multibanco.ReferenciaMBCandidaturaService();
-                referenciaMBCandidaturaService.SaveIdDocumentoDaCandidatura(cand.Id, doc.Dados.IDdoc);
+                referenciaMBCandidaturaService.SaveIdDocumentoDaCandidatura(cand.Id, doc.Dados.IDdoc, "");
             }
 
             return doc;
