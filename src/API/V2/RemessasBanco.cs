@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Faturacao.ExternalServices.Domain;
 using SisoDb;
 
 namespace Faturacao.API.V2
@@ -58,7 +59,44 @@ namespace Faturacao.API.V2
 
     public class RemessasBanco : API
     {
-        public RemessasBanco(string cnnIdent) : base(cnnIdent) { }
+        private readonly string CnnIdent;
+
+        public RemessasBanco(string cnnIdent) : base(cnnIdent) { CnnIdent = cnnIdent; }
+
+        /// <summary>
+        /// Guarda a remessa do ano com uma linha por documento de quem tem mandato ativo. Paga o
+        /// responsável do documento, ou o próprio cliente; a primeira cobrança de um mandato é FRST.
+        /// Sem linhas, nada se guarda.
+        /// </summary>
+        public RemessaBancaria ProcessaRemBancariaAgendaDocs(int Ano, List<Documento> Docs, DateTime DataVencimento, AcessoServico acesso)
+        {
+            var mandatos = new MandatosCliente(CnnIdent).GetAtivos();
+            var ultimas = GetInformacaoMandatosUltimaCobranca();
+            var rem = new RemessaBancaria { Ano = Ano, DataCobranca = DataVencimento };
+            foreach (var doc in Docs)
+            {
+                string nif = string.IsNullOrEmpty(doc.NifResponsavel) ? doc.Cliente.Nif : doc.NifResponsavel;
+                var mandato = mandatos.Find(x => x.NIF == nif);
+                if (mandato == null) continue;
+                rem.LinhasRem.Add(new LinhasRemessasBanc
+                {
+                    NIF = nif,
+                    NomeCliente = mandato.NomeCliente,
+                    IBAN = mandato.IBAN,
+                    SwiftBIC = mandato.BIC,
+                    Mandato = mandato.GetMandatoStr(),
+                    DataAutorizacao = mandato.DataAutorizacao,
+                    Referencia = doc.TipoDocumento + " " + doc.Serie + "/" + doc.Numero,
+                    TotalDocumento = doc.TotalDocumento,
+                    TipoCobranca = "CORE",
+                    EstadoCobranca = ultimas.ContainsKey(mandato.GetMandatoStr()) ? "RCUR" : "FRST"
+                });
+            }
+            if (rem.LinhasRem.Count == 0) return rem;
+            using (ISession session = DB.GetSession())
+                session.Insert(rem);
+            return rem;
+        }
 
         /// <summary>
         /// Liga a remessa guardada ao seu ficheiro e devolve-a com as linhas
