@@ -253,6 +253,7 @@ namespace Faturacao.Services
                                 string mensagemLog = string.Format("Plano adicionado - {0}", mensagemProcesso);
                                 LogAtividadePlanoAgenda log = new LogAtividadePlanoAgenda(0, plano.FkAtividade, plano.FkPlano, fkAluno, plano.NomeAluno, plano.NumProcesso, mensagemLog, tipoLog, false, null, anoLetivoAplicar);
                                 atividadesExtraService.SaveLogAtividade(log, utilizadorLog);
+                                atividadesExtraService.SaveAtividade(new AtividadePlanoAgenda(0, plano.FkAtividade, plano.FkPlano, fkAluno), utilizadorLog);
                             }
                             else
                             {
@@ -423,6 +424,7 @@ namespace Faturacao.Services
                                 string mensagemLogRemover = string.Format("Atividade removida, plano mantido porque o aluno tem outra atividade com o mesmo plano - {0}", mensagemProcesso);
                                 LogAtividadePlanoAgenda log = new LogAtividadePlanoAgenda(0, plano.FkAtividade, plano.FkPlano, fkAluno, plano.NomeAluno, plano.NumProcesso, mensagemLogRemover, tipoLog, false, plano.DataFim, anoLetivoAplicar);
                                 atividadesExtraService.SaveLogAtividade(log, utilizadorLog);
+                                atividadesExtraService.DeleteAtividade(fkAluno, plano.FkAtividade, utilizadorLog);
                             }
                             else
                             {
@@ -444,6 +446,7 @@ namespace Faturacao.Services
                                     string mensagemLog = string.Format("Plano retirado - {0}", mensagemProcesso);
                                 LogAtividadePlanoAgenda log = new LogAtividadePlanoAgenda(0, plano.FkAtividade, plano.FkPlano, fkAluno, plano.NomeAluno, plano.NumProcesso, mensagemLog, tipoLog, false, plano.DataFim, anoLetivoAplicar);
                                 atividadesExtraService.SaveLogAtividade(log, utilizadorLog);
+                                atividadesExtraService.DeleteAtividade(fkAluno, plano.FkAtividade, utilizadorLog);
                             }
                         }
                         else

@@ -148,8 +148,9 @@ namespace Faturacao.Services
 
             foreach (var linha in linhasFaturadas)
             {
-                // Lines that already have a credit note are never listed again.
-                if (!string.IsNullOrEmpty(linha.IdDocNC))
+                // Lines that already have a credit note, or whose plan is still in the agenda, are
+                // never listed.
+                if (!string.IsNullOrEmpty(linha.IdDocNC) || !linha.PlanoRemovido)
                     continue;
 
                 if (!idsPlanosAAnalisar.ContainsKey(linha.IdPlano))

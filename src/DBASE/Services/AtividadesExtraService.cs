@@ -21,6 +21,16 @@ namespace Faturacao.DBASE.Services
             return a;
         }
 
+        /// <summary>
+        /// Retira a atividade ao aluno: as ligações ficam marcadas como apagadas
+        /// </summary>
+        public void DeleteAtividade(int fkAluno, int fkAtividade, string utilizador)
+        {
+            using (IDbConnection conn = DBFactory.Open())
+                conn.UpdateOnly(new AtividadePlanoAgenda { Deleted = true, DeletedBy = utilizador, DeletedOn = DateTime.Now },
+                    x => new { x.Deleted, x.DeletedBy, x.DeletedOn }, x => x.FkAluno == fkAluno && x.FkAtividade == fkAtividade);
+        }
+
         public AtividadePlanoAgenda GetAtividade(int id)
         {
             var a = Get<AtividadePlanoAgenda>(id: id);
