@@ -52,6 +52,12 @@ namespace Faturacao.Tests
             Assert.Equal(new Dictionary<string, string> { { "4", "Ana" }, { "6", "Rui" } }, PermissoesService.GetUtilizadores(ids, cnn));
             Assert.Equal("ana", PermissoesService.GetLogin(ids, cnn)["4"]);
             Assert.Empty(PermissoesService.GetLogin(ids, ""));
+            // por lotes de 2000 ids, com as linhas de todos os lotes
+            SQL.X(cnn, "INSERT INTO utilizador VALUES (2100, 'zeca', ''); INSERT INTO NomesUtilizadores VALUES (2100, 'Zeca'); INSERT INTO UtilizadorNoPerfil VALUES (2100, 1);");
+            var muitos = Enumerable.Range(1, 2500).Select(x => x.ToString()).ToList();
+            var nomes = PermissoesService.GetUtilizadores(muitos, cnn);
+            Assert.Equal("Ana", nomes["4"]);
+            Assert.Equal("Zeca", nomes["2100"]);
 
             var srv = new PermissoesService(cnn, cnn);
             Assert.Equal("ana@escola.pt", srv.GetFuncionario(4).Email);
