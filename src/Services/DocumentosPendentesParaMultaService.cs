@@ -1,11 +1,9 @@
 using Faturacao.API.V1;
 using Faturacao.Classes;
-using Faturacao.DBASE.Models.Configuracoes;
 using Faturacao.DBASE.Services.Documentos;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices.WebServiceFaturacao.Documentos;
 using Faturacao.Helpers;
-using Faturacao.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,6 +139,7 @@ namespace Faturacao.Services
                     IdDoc = doc.IdDoc,
                     Nif = doc.Nif,
                     Nome = doc.NomeCliente,
+                    NumProcesso = doc.NumProcesso,
                     ValorEmDivida = montanteTotalDivida,
                     ValorMulta = montanteParaMulta,
                     ValorTotalDivida = doc.Total,

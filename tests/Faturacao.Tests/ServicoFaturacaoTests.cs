@@ -147,5 +147,101 @@ namespace Faturacao.Tests
             Assert.Equal("FA 2025/1", recibos[0].Documento);
             Assert.Equal("05-11-2025", recibos[0].DataPagamento);
         }
+
+        void PreparaMultas()
+        {
+            Acesso.TipoDocs.Add(new ConfigTipoDoc("FA", "FAC", "Fatura", "2025", ModuloFaturacao.Vendas, TipoDoc.Fatura, "D", true));
+            new AcessoAoServico(Cnn).Save(Acesso);
+            using (var sessao = new Faturacao.DAL.DB(Cnn).GetSession())
+                sessao.Insert(new Artigos { Referencia = "PR0001", Descricao = "Propina mensal" });
+            Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C1", ["Nome"] = "Ana", ["Nif"] = "245678901", ["NumProcesso"] = "1021" });
+            Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C2", ["Nome"] = "Rui", ["Nif"] = "256789012", ["NumProcesso"] = "1034" });
+            Servico.Artigos.Add(new JObject { ["Referencia"] = "PR0006", ["Descricao"] = "Multa" });
+            string d10 = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), d60 = DateTime.Today.AddDays(-60).ToString("yyyy-MM-dd");
+            Servico.Documentos.AddRange(new[]
+            {
+                Doc("fa1", "FA", 1, d10, "C1", "245678901", 100), Doc("fa2", "FA", 2, d60, "C2", "256789012", 200),
+                Doc("fa3", "FA", 3, DateTime.Today.AddDays(5).ToString("yyyy-MM-dd"), "C1", "245678901", 100),
+                Doc("fa4", "FA", 4, d10, "C1", "245678901", 100, "PR0002"),
+                new JObject { ["IDdoc"] = "re1", ["TipoDocumento"] = "RE", ["Serie"] = "2025", ["Numero"] = 1, ["DataDoc"] = DateTime.Today, ["TotalDocumento"] = 40,
+                    ["Cliente"] = new JObject { ["CodEntidade"] = "C1", ["Nif"] = "245678901" }, ["Liquidacoes"] = new JArray { new JObject { ["IdDoc"] = "fa1", ["ValorRecebido"] = 40 } } }
+            });
+        }
+
+        [Fact]
+        public void Multas_DocumentosEmAtrasoNoEscalaoEEmissaoDasMultas()
+        {
+            PreparaMultas();
+            var multas = new MultasServices(Cnn);
+            multas.SaveMulta(new Multa { DiaDe = 1, DiaAte = 30, Taxa = 10 });
+            multas.SaveMulta(new Multa { DiaDe = 31, DiaAte = 0, ByMontante = true, Montante = 25 });
+            var srv = new DocumentosPendentesParaMultaService(Cnn, 2025);
+
+            var docs = srv.GetDocumentosPendentesComMulta(null, null);
+            Assert.Equal(new[] { "fa1|11|60|6|%", "fa2|61|200|25|€" }, docs.Select(x => x.IdDoc + "|" + x.DiasAtraso + "|" + x.ValorEmDivida + "|" + x.ValorMulta + "|" + x.TipoMulta));
+            Assert.Equal("1021", docs[0].NumProcesso);
+
+            var res = srv.CriarMultas("2025", docs, "ut", "FA");
+            Assert.True(res.All(x => x.Sucesso));
+            var emitidas = Servico.Documentos.Skip(5).ToList();
+            Assert.Equal(new[] { "FA 2025/5 Ana 6", "FA 2025/6 Rui 25" }, emitidas.Select(d => $"{d["TipoDocumento"]} {d["Serie"]}/{d["Numero"]} {d["Cliente"]["Nome"]} {d["TotalDocumento"]}"));
+            Assert.Equal("Multa referente ao documento FA 2025/1", (string)emitidas[0]["LinhasDoc"][0]["Descricao"]);
+            var ligacoes = new Faturacao.DBASE.Services.Documentos.DocumentosVendaService().GetDictIdMulta_IdDocOrigem(emitidas.Select(d => (string)d["IDdoc"]).ToList());
+            Assert.Equal(new[] { "fa1", "fa2" }, ligacoes.Values.OrderBy(x => x));
+            Assert.True(srv.GetDocumentosPendentesComMulta(null, null).First(x => x.IdDoc == "fa1").TemMultaPendente);
+        }
+
+        [Fact]
+        public void Multas_SemEscaloesOuRecusadaPeloServicoNadaFicaRegistado()
+        {
+            PreparaMultas();
+            var srv = new DocumentosPendentesParaMultaService(Cnn, 2025);
+            var doc = new DocumentoComMulta { IdDoc = "fa1", Doc = "FA 2025/1", Nome = "Ana", Nif = "245678901", ValorMulta = 6 };
+
+            Assert.Equal("Falta configurar as multas", srv.CriarMultas("2025", new List<DocumentoComMulta> { doc }, "ut", "FA").Single().Mensagem);
+
+            new MultasServices(Cnn).SaveMulta(new Multa { DiaDe = 1, DiaAte = 0, Taxa = 10 });
+            Servico.Artigos.Clear();
+            var res = srv.CriarMultas("2025", new List<DocumentoComMulta> { doc }, "ut", "FA").Single();
+            Assert.False(res.Sucesso);
+            Assert.Equal("O artigo PR0006 não existe", res.Mensagem);
+            Assert.Equal(5, Servico.Documentos.Count);
+        }
+
+        [Fact]
+        public void Familias_GravaEApagaNoServicoENaCopiaLocal()
+        {
+            var srv = new FamiliasService(Cnn);
+
+            Assert.Equal("", srv.GravaFamilia(new Familias { Familia = "PROP", Descricao = "Propinas" }));
+            Assert.Equal("", srv.GravaFamilia(new Familias { Familia = "ALIM", Descricao = "Alimentação" }));
+            Assert.Equal("", srv.GravaSubFamilia(new SubFamilias { Familia = "ALIM", SubFamilia = "ALM", Descricao = "Almoços" }));
+            Assert.Equal("", srv.ApagarFamilia(new Familias { Familia = "PROP" }));
+
+            Assert.Equal(new[] { "ALIM" }, Servico.Familias.Select(f => (string)f["Familia"]));
+            Assert.Equal(new[] { "|", "ALIM|Alimentação" }, srv.GetDTFamilia().Rows.Cast<DataRow>().Select(r => r["ID"] + "|" + r["Descricao"]));
+            Assert.Equal(new[] { "|", "ALM|Almoços" }, srv.GetDTSubFamilias("ALIM").Rows.Cast<DataRow>().Select(r => r["ID"] + "|" + r["Descricao"]));
+            Assert.Single(srv.GetSubFamilias());
+
+            Assert.Equal("", srv.ApagarSubFamilia(new SubFamilias { Familia = "ALIM", SubFamilia = "ALM" }));
+            Assert.Empty(srv.GetSubFamilias("ALIM"));
+            Assert.Empty(Servico.SubFamilias);
+        }
+
+        [Fact]
+        public void Familias_ErroDoServicoDeixaACopiaLocalComoEstava()
+        {
+            var srv = new FamiliasService(Cnn);
+            srv.GravaFamilia(new Familias { Familia = "PROP", Descricao = "Propinas" });
+            Servico.Artigos.Add(new JObject { ["Referencia"] = "PR0001", ["Familia"] = "PROP" });
+
+            Assert.Equal("A família PROP tem artigos", srv.ApagarFamilia(new Familias { Familia = "PROP" }));
+            Assert.Equal("A família XX não existe", srv.GravaSubFamilia(new SubFamilias { Familia = "XX", SubFamilia = "X1", Descricao = "X" }));
+            Assert.Equal("A subfamília X1 não existe", srv.ApagarSubFamilia(new SubFamilias { Familia = "PROP", SubFamilia = "X1" }));
+            Assert.Equal("A família precisa de código e descrição", srv.GravaFamilia(new Familias { Familia = "PROP", Descricao = "" }));
+
+            Assert.Equal(new[] { "PROP|Propinas" }, srv.GetFamilias().Select(f => f.Familia + "|" + f.Descricao));
+            Assert.Empty(srv.GetSubFamilias());
+        }
     }
 }
