@@ -198,7 +198,7 @@ namespace Faturacao.Services
                         List<LinhasRemessasBanc> lstLinhas = Rem.LinhasRem.FindAll(x => x.Mandato == Li.Mandato && x.EstadoCobranca == "FRST");
                         if (lstLinhas.Count > 1)
                         {
-                            string msg_ = "O Mandato Nº" + Li.Mandato + ", tem mais que uma cobrança INICIAL para " + LUD.DataCobranca.ToString("dd-MM-yyyy") + "\r\n";
+                            string msg_ = "O Mandato Nº" + Li.Mandato + ", tem mais que uma cobrança INICIAL para " + Rem.DataCobranca.ToString("dd-MM-yyyy") + "\r\n";
                             msg_ += "Só pode enviar uma cobrança INICIAL nesta data para o Mandato Nº " + Li.Mandato;
                             _listaMensagens.Add(msg_);
                             ListaErrosNifs.Add(Li.NIF);
