@@ -264,7 +264,7 @@ namespace Faturacao.Services {
 			return new APIResponse<MBWayRespPedido>
 			{
 				Success = sucess,
-				Message = mbwayResult.MsgDescricao,
+				Message = mbwayResult != null ? mbwayResult.MsgDescricao : "Não foi possivel obter dados",
 				Dados = mbwayResult
 			};
 		}
@@ -285,6 +285,7 @@ namespace Faturacao.Services {
 				return resp;
 			}
 			resp.Dados = new List<MBWayRespEstado.PedidoRecibo>();
+			resp.Success = true;
 
 			var pedidosService = new MBWayPedidosService();
 			var dictPedidos = pedidosService.GetPedidos(idsPedidos);
@@ -338,6 +339,7 @@ namespace Faturacao.Services {
 
 
 			resp.Dados = new List<MBWayRespEstado.Pedido>();
+			resp.Success = true;
 			foreach (var pedido in result.EstadoPedidos) {
 				resp.Dados.Add(pedido);
 			}
