@@ -336,7 +336,8 @@ namespace Servidores
                         DataDoc = Dt(d, "DataDoc"), DataVenc = Dt(d, "DataVencimento"),
                         DataLiq = ctx.Request.Query["semLiq"] == "True" ? DateTime.MinValue : e.Liquidacoes(d).Select(x => Dt(x.recibo, "DataDoc")).DefaultIfEmpty(DateTime.MinValue).Max(),
                         Nif = S(e.Cliente(d), "Nif"), NomeCliente = S(e.Cliente(d), "Nome"), CodEntidade = S(e.Cliente(d), "CodEntidade"), Filial = "",
-                        ModoPag = S(d, "ModoPag"), IdUtilizador = "", Total = N(d, "TotalDocumento"), Pendente = e.Pendente(d), ValorDesconto = 0.0, Anulado = B(d, "Anulado")
+                        // credit documents (receipts, credit notes) come with a negative total
+                        ModoPag = S(d, "ModoPag"), IdUtilizador = "", Total = e.Natureza(d) == "C" ? -N(d, "TotalDocumento") : N(d, "TotalDocumento"), Pendente = e.Pendente(d), ValorDesconto = 0.0, Anulado = B(d, "Anulado")
                     }));
             });
 
