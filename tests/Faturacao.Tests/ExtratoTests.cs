@@ -33,7 +33,7 @@ namespace Faturacao.Tests
         {
             Servico = Servidores.Estado<Estado>();
             Servico.Clientes.AddRange(new[] { (JObject)Ana.DeepClone(), (JObject)Rui.DeepClone() });
-            foreach (var t in new[] { "FA|D", "FR|D", "DI|D", "NC|C", "RE|C" })
+            foreach (var t in new[] { "FA|D", "FR|D", "DI|D", "NC|C", "RE|C", "AD|C" })
                 Servico.Tipos.Add(new JObject { ["Documento"] = t.Split('|')[0], ["Natureza"] = t.Split('|')[1] });
             Servico.ModosPagamento.Add(new JObject { ["CodMov"] = "NUM", ["Desc"] = "Numerário" });
             Acesso = new AcessoServico(1, "", "segredo", Servidores.Endereco, false, false);
@@ -43,7 +43,8 @@ namespace Faturacao.Tests
                 new ConfigTipoDoc("FR", "FRC", "Fatura-recibo", "2025", ModuloFaturacao.Vendas, TipoDoc.FaturaRecibo, "D", true),
                 new ConfigTipoDoc("NC", "NCC", "Nota de crédito", "2025", ModuloFaturacao.Vendas, TipoDoc.NotaCredito, "C", true),
                 new ConfigTipoDoc("RE", "REC", "Recibo", "2025", ModuloFaturacao.ContaCorrente, TipoDoc.Recibo, "C", true),
-                new ConfigTipoDoc("DI", "DIN", "Documento interno", "2025", ModuloFaturacao.ContaCorrente, TipoDoc.DocInterno, "D", true)
+                new ConfigTipoDoc("DI", "DIN", "Documento interno", "2025", ModuloFaturacao.ContaCorrente, TipoDoc.DocInterno, "D", true),
+                new ConfigTipoDoc("AD", "ADC", "Adiantamento", "2025", ModuloFaturacao.ContaCorrente, TipoDoc.Adiantamento, "C", true)
             });
             Escola("500100200");
         }
@@ -197,6 +198,12 @@ namespace Faturacao.Tests
                 sessao.Insert(new EmissaoFaturaRecibo { IDDoc = idDoc, IDUser = idUser });
         }
 
+        void EmissaoPendente(string idDoc, string idUser)
+        {
+            using (var sessao = new Faturacao.DAL.DB(Cnn).GetSession())
+                sessao.Insert(new EmissaoPendente { IDDoc = idDoc, IDUser = idUser });
+        }
+
         static string Recebimento(ExtratoDocumentosContaCorrente x)
         {
             return x.IdDoc + "|" + x.ModoPag + "|" + x.Total + "|" + x.IdUtilizador;
@@ -211,13 +218,16 @@ namespace Faturacao.Tests
             Recibo("re2", 2, "2025-10-01", "fa1", 20);
             Recibo("re3", 3, "2025-10-01", "fa1", 10)["Anulado"] = true;
             Recibo("re4", 4, "2025-10-02", "fa1", 15)["ModoPag"] = "";
+            Doc("ad1", "AD", 1, "2025-10-01", Ana, 25);
             Emissao("fr1", "7");
             Emissao("re1", "7");
             Emissao("re4", "7");
+            EmissaoPendente("ad1", "9");
+            EmissaoPendente("re1", "9");
             DateTime de = new DateTime(2025, 10, 1), ate = new DateTime(2025, 10, 31);
 
             var porDoc = Fat.GetMapaRecebimentosModoPagamento(Cnn, de, ate, "0", false);
-            Assert.Equal(new[] { "fr1|Numerário|50|7", "re1|Numerário|30|7", "re2|Numerário|20|", "re4|Recebimento sem modo definido|15|7" }, porDoc.Select(Recebimento));
+            Assert.Equal(new[] { "fr1|Numerário|50|7", "re1|Numerário|30|7", "re2|Numerário|20|", "ad1|Numerário|25|9", "re4|Recebimento sem modo definido|15|7" }, porDoc.Select(Recebimento));
 
             var agrupados = Fat.GetMapaRecebimentosModoPagamento(Cnn, de, ate, "7", true);
             Assert.Equal(new[] { "fr1|Numerário|80|7", "re4|Recebimento sem modo definido|15|7" }, agrupados.Select(Recebimento));
@@ -238,6 +248,64 @@ namespace Faturacao.Tests
 
             Escola(FaturacaoService.NIFBralaTor);
             Assert.Equal(new[] { "fr1", "re2" }, Fat.GetMapaRecebimentosModoPagamento(Cnn, de, ate, "0", false).Select(x => x.IdDoc));
+        }
+        [Fact]
+        public void Dicionarios_LinhasPendentesDocumentosRecibosLiquidacoesEHistorico()
+        {
+            Doc("fa1", "FA", 1, "2025-09-01", Ana, 150, "Propina", "Senhas");
+            Doc("fa3", "FA", 3, "2025-09-05", Rui, 200, "Propina");
+            Doc("fa5", "FA", 5, "2025-11-05", Rui, 40, "Visita");
+            Recibo("re1", 1, "2025-09-10", "fa1", 100);
+            Recibo("re2", 2, "2025-11-06", "fa5", 40);
+
+            Assert.Equal("Propina; Senhas", Assert.Single(Fat.GetDcIdDocDescricaoLinhasPendendentes(Cnn, "245678901")).Value);
+            Assert.Equal(new[] { "245678901:2", "256789012:1" }, Fat.GetDcNifLinhasPendendentes(Cnn).Select(x => x.Key + ":" + x.Value.Count));
+            Assert.Equal(new[] { "fa1:2", "fa3:1" }, Fat.GetDcIdDocLinhasPendendentes(Cnn).Select(x => x.Key + ":" + x.Value.Count));
+            var recibos = Fat.GetDcIdLinhasRecibosSemValores(Set1, Set30, Cnn);
+            Assert.Equal("re1:FA 2025 1", string.Join(",", recibos.Select(x => x.Key + ":" + string.Join(" ", x.Value.Select(l => l.TipoDocOrig + " " + l.SerieOrig + " " + l.NumDocOrig)))));
+            Assert.Equal(new[] { "fa1:2", "fa3:1" }, Fat.GetDcIdDocLinhasDocumento(Set1, Set30, Cnn).Select(x => x.Key + ":" + x.Value.Count));
+            Assert.Equal(new[] { "fa5:Visita" }, Fat.GetDcIdDocLinhasDocumento(Acesso, new List<string> { "fa5", "re2" }).Select(x => x.Key + ":" + x.Value[0].Descricao));
+            Assert.Equal(new[] { "fa1:re1", "fa5:re2" }, Fat.GetDcIdDocLinhasLiquidacao(Cnn).Select(x => x.Key + ":" + x.Value.Single().IdRecibo));
+            Assert.Equal(new[] { "fa3", "re2" }, Fat.GetDicIdDocDocumentosHistorico(Cnn, new DadosFiltro(new List<string> { "fa3", "re2" })).Keys);
+
+            string semAcesso = BaseDados.Nova();
+            Assert.Empty(Fat.GetDcNifLinhasPendendentes(semAcesso));
+            Assert.Empty(Fat.GetDcIdDocLinhasLiquidacao(semAcesso));
+            Assert.Empty(Fat.GetDicIdDocDocumentosHistorico(semAcesso, new DadosFiltro()));
+        }
+
+        [Fact]
+        public void DocumentosDoAnoLetivoQueNenhumaAgendaTem()
+        {
+            Doc("fa0", "FA", 1, "2025-06-01", Ana, 90, "Propina de junho");
+            Doc("fa1", "FA", 2, "2025-09-10", Ana, 150, "Propina de setembro");
+            Doc("fa2", "FA", 3, "2025-10-01", Rui, 150, "Propina de outubro");
+            Doc("nc1", "NC", 1, "2025-10-05", Ana, 20, "Desconto");
+            Doc("fr1", "FR", 1, "2025-09-20", new JObject { ["CodEntidade"] = "C9", ["Nome"] = "Sem NIF" }, 10, "Senha");
+            Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C9", ["Nome"] = "Sem NIF" });
+            foreach (var doc in Fat.GetDicIdDocDocumentosHistorico(Cnn, new DadosFiltro(new List<string> { "fa1", "nc1" })).Values)
+                Fat.GravaDocumentoVendaNaAgenda(doc, 5, Acesso, Cnn, "admin", 1, "5", "A", false);
+
+            var docs = Fat.GetDocsPrimaveraNaoPresentesAgenda(Cnn, 2025, "500100200");
+
+            Assert.Equal(new[] { "fr1|C9", "fa2|256789012", "nc1|245678901" }, docs.Select(x => x.Iddoc + "|" + x.NIF));
+        }
+
+        [Fact]
+        public void EnviosPorEmail_ContagemEErrosPorDocumento()
+        {
+            using (var sessao = new Faturacao.DAL.DB(Cnn).GetSession())
+            {
+                Func<string[], List<EnvioDeEmail.DocumentoEnviado>> docs = ids => ids.Select(x => new EnvioDeEmail.DocumentoEnviado { IDDoc = x }).ToList();
+                sessao.Insert(new EnvioDeEmail { Estado = "Enviado", Documentos = docs(new[] { "fa1", "fa2" }) });
+                sessao.Insert(new EnvioDeEmail { Estado = "Erro", Erro = "Caixa cheia", Documentos = docs(new[] { "fa1" }) });
+                sessao.Insert(new EnvioDeEmail { Estado = "Erro", Erro = "Sem documentos" });
+                sessao.Insert(new EnvioDeEmail { Estado = "Enviado", Documentos = docs(new[] { "" }) });
+            }
+
+            var envios = Fat.GetDicIdDocDetalhesEnvioEmail();
+
+            Assert.Equal(new[] { "fa1:2:Caixa cheia", "fa2:1:" }, envios.Select(x => x.Key + ":" + x.Value.NumEnvios + ":" + string.Join(",", x.Value.Erros)));
         }
     }
 }
