@@ -142,7 +142,8 @@ namespace Faturacao.Services
                     // The sign rules run in this order and SAGE's absolute value comes last, so
                     // with SAGE every total ends non-negative. Without SIGE or SAGE the output
                     // step negates again. An invoice-receipt of 50 becomes -50 here and 50 in the
-                    // output, while a receipt of 30 is output as -30.
+                    // output, while a receipt, which the service gives as a credit of -30, is
+                    // output as 30.
                     if (tipDocFaturas.Contains(item.TipoDoc) && !IsInovarSIGE)
                     {
                         item.Total = -item.Total;
