@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Faturacao.API.V1;
 using Faturacao.DBASE;
 using Faturacao.ExternalServices;
@@ -32,6 +33,8 @@ namespace Faturacao.Tests
         public void Atualizacoes_RealinhamTiposDocumentosESMTPUmaVez()
         {
             string cnn = BaseDados.Nova();
+            // uma vez por processo: outro teste pode já as ter corrido
+            typeof(AtualizacoesService).GetField("runned", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             var atualizacoes = new AtualizacoesService(cnn);
             // sem registo de acesso não faz nada
             atualizacoes.Run();
