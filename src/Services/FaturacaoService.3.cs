@@ -83,8 +83,7 @@ namespace Faturacao.Services
                 // stays "". Such lines group only with other lines that have no payer.
                 if (!DcResponsaveis.ContainsKey(linhaAgenda.IdResponsavel))
                 {
-                    // This assigns the caller's object, not a copy. Any later change to _cliente
-                    // also changes DadosClienteAluno.
+                    // The caller's object itself: nothing below changes it for these lines.
                     _cliente = DadosClienteAluno;
                 }
                 else
@@ -125,10 +124,10 @@ namespace Faturacao.Services
                         LinhaObs = Obs;
                     }
                     else
-                        _cliente = DadosClienteAluno;
+                        _cliente = DadosClienteAluno.Copia();
 
-                    // If FaturarEmNomeAluno is set, _cliente is DadosClienteAluno itself, so this
-                    // also writes IdResponsavel onto the caller's student object.
+                    // If FaturarEmNomeAluno is set, _cliente is a copy of the student's data, so
+                    // the payer is kept only on this document's client.
                     _cliente.IdResponsavel = responsavel.Id;
 
                     // For this acesso NIF, notes are cleared unless the payer's Parentesco is
@@ -241,14 +240,15 @@ namespace Faturacao.Services
                     // matches LinhasDoc.
                     doc.TotalDocumento = doc.LinhasDoc.Sum(x => x.Valor);
                     #region Atualiza Valor a pagar
-                    // When a line joins an existing document, ValorPagar subtracts the ValorNC of
+                    // When a line joins an existing invoice, ValorPagar subtracts the ValorNC of
                     // every line whose agenda line is flagged NC. For example, a total of 150 with
                     // NC values 20 and 10 gives 120.
                     var linhaLstNC = doc.LinhasDoc.FindAll(x => x.RefLinhaAgenda.NC);
-                    if (linhaLstNC.Count > 0)
+                    if (linhaLstNC.Count > 0 && tiposDocFatura.Contains(doc.TipoDocumento))
                     {
                         var totalNC = linhaLstNC.Sum(x => (decimal)x.RefLinhaAgenda.ValorNC);
                         doc.ValorPagar = Helpers.Utils.Arredonda((decimal)doc.TotalDocumento - totalNC, 2);
+                        doc.NotaPagamento = true;
                     }
                     #endregion
                 }
@@ -291,9 +291,14 @@ namespace Faturacao.Services
                 {
                     var docBase = dic[key];
                     docBase.LinhasDoc.AddRange(doc.LinhasDoc);
-                    // Only lines and the total are merged. The rounding to 2 places keeps sums
-                    // like 0.1 + 0.2 at 0.30. ValorPagar and Obs stay as they are on the base
-                    // document.
+                    // With a payment note on either side, ValorPagar adds up what each pays (its
+                    // ValorPagar, or its total). The rounding to 2 places keeps sums like 0.1 + 0.2
+                    // at 0.30. Obs stays as it is on the base document.
+                    if (docBase.NotaPagamento || doc.NotaPagamento)
+                    {
+                        docBase.ValorPagar = Helpers.Utils.Arredonda((docBase.ValorPagar ?? (decimal)docBase.TotalDocumento) + (doc.ValorPagar ?? (decimal)doc.TotalDocumento), 2);
+                        docBase.NotaPagamento = true;
+                    }
                     docBase.TotalDocumento = Helpers.Utils.Arredonda(docBase.TotalDocumento + doc.TotalDocumento, 2);
                 }
             }
@@ -391,7 +396,7 @@ namespace Faturacao.Services
                         LinhaObs = Obs;
                     }
                     else
-                        _cliente = DadosClienteAluno;
+                        _cliente = DadosClienteAluno.Copia();
 
                     _cliente.IdResponsavel = responsavel.Id;
 

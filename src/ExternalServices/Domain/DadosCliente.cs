@@ -21,5 +21,10 @@ namespace Faturacao.ExternalServices.Domain
         public DadosCliente()
         {
         }
+
+        public DadosCliente Copia()
+        {
+            return (DadosCliente)MemberwiseClone();
+        }
     }
 }
