@@ -202,8 +202,9 @@ namespace Faturacao.Services
 
             ResponsaveisFinanceiros responsaveisFinanceiros = new ResponsaveisFinanceiros(cnnIdent);
 
-            // The student's own key goes first, followed by each financial guardian's NIF.
-            // Duplicates are kept, which is harmless because callers only test Contains.
+            // The student's own key goes first, followed by each financial guardian's NIF (its
+            // client code where customers are keyed by code). Duplicates are kept, which is
+            // harmless because callers only test Contains.
             nifsPorVer.Add(nifAluno);
 
             var responsaveis = responsaveisFinanceiros.GetResponsaveisAluno(alunoId);
@@ -211,7 +212,7 @@ namespace Faturacao.Services
             {
                 foreach (var r in responsaveis)
                 {
-                    nifsPorVer.Add(r.Nif);
+                    nifsPorVer.Add(hClientesVerPorCodigo.Contains(acsSistema.Nif) ? r.CodEntidade : r.Nif);
                 }
             }
 

@@ -306,9 +306,9 @@ namespace Servidores
 
             Rota(app, "POST", V2 + "Historico", (e, ctx, b) =>
             {
-                var ids = b["LstIdsDoc"]?.Values<string>().ToList();
-                var tipos = b["TiposDoc"]?.Values<string>().ToList();
-                var entidades = B(b, "IgnorarLstEntidades") ? null : b["LstEntidades"]?.Values<string>().ToList();
+                var ids = (b["LstIdsDoc"] as JArray)?.Values<string>().ToList();
+                var tipos = (b["TiposDoc"] as JArray)?.Values<string>().ToList();
+                var entidades = B(b, "IgnorarLstEntidades") ? null : (b["LstEntidades"] as JArray)?.Values<string>().ToList();
                 return Ok(e.Documentos.Where(d => (ids == null || ids.Count == 0 || ids.Contains(S(d, "IDdoc")))
                         && (tipos == null || tipos.Count == 0 || tipos.Contains(S(d, "TipoDocumento")))
                         && (entidades == null || entidades.Contains(S(e.Cliente(d), "CodEntidade")) || entidades.Contains(S(e.Cliente(d), "Nif")))
