@@ -65,7 +65,7 @@ namespace Faturacao.ExternalServices
         private static T Executa<T>(RestRequest request) where T : class
         {
             Utils.CheckTLS();
-            var client = new RestClient(Settings.Get("MBWay.Url", "https://mbway.ifthenpay.com/IfthenPayMBW.asmx"));
+            var client = new RestClient(Settings.Get("MBWay.Url"));
             var res = client.Execute(request);
             if (res.ErrorException != null || res.StatusCode != HttpStatusCode.OK)
                 return null;
