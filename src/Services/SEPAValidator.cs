@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Schema;
 using Faturacao.Helpers;
 using ServiceStack;
+using Faturacao.DBASE.Services.Agendas;
 
 namespace Faturacao.Services
 {
