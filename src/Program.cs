@@ -21,7 +21,7 @@ namespace Faturacao
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; fim.Set(); };
             new Thread(() => { while (Console.In.ReadLine() != null) { } fim.Set(); }) { IsBackground = true }.Start();
             fim.Wait();
-            MultibancoAutoStart.Shutdown();
+            Termina();
             Console.WriteLine("A terminar.");
             return 0;
         }
@@ -37,14 +37,28 @@ namespace Faturacao
             new AtualizacoesService(cnn).Run();
             Console.WriteLine("Atualizações executadas.");
 
-            MultibancoAutoStart.PagamentosRecebidos += pagamentos =>
-            {
-                Console.WriteLine("Pagamentos Multibanco recebidos: "
-                    + string.Join(", ", pagamentos.Select(p => p.Referencia + " " + p.Valor + " EUR em " + p.DtHrPagamento)));
-                LiquidaPagamentos(cnn, pagamentos);
-            };
+            Cnn = cnn;
+            MultibancoAutoStart.PagamentosRecebidos += PagamentosRecebidos;
             MultibancoAutoStart.Init();
             Console.WriteLine("Consulta de pagamentos Multibanco iniciada.");
+        }
+
+        /// <summary>
+        /// Pára a consulta dos pagamentos e deixa de os liquidar
+        /// </summary>
+        public static void Termina()
+        {
+            MultibancoAutoStart.Shutdown();
+            MultibancoAutoStart.PagamentosRecebidos -= PagamentosRecebidos;
+        }
+
+        private static string Cnn;
+
+        private static void PagamentosRecebidos(List<IFThenpayAPIservice.Pagamento> pagamentos)
+        {
+            Console.WriteLine("Pagamentos Multibanco recebidos: "
+                + string.Join(", ", pagamentos.Select(p => p.Referencia + " " + p.Valor + " EUR em " + p.DtHrPagamento)));
+            LiquidaPagamentos(Cnn, pagamentos);
         }
 
         /// <summary>

@@ -330,23 +330,6 @@ CREATE TABLE IF NOT EXISTS dbo.FATURACAO_LogAtividadePlanoAgenda (
     AnoLetivo INTEGER
 );
 
-CREATE TABLE IF NOT EXISTS dbo.LogFat (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    ClassName TEXT COLLATE NOCASE,
-    IDUtilizador TEXT COLLATE NOCASE,
-    Data TEXT,
-    ActionDetailsDescription TEXT COLLATE NOCASE,
-    DataMember TEXT COLLATE NOCASE,
-    FromMenu TEXT COLLATE NOCASE,
-    CreatedOn TEXT,
-    CreatedBy TEXT COLLATE NOCASE,
-    ModifiedBy TEXT COLLATE NOCASE,
-    ModifiedOn TEXT,
-    DeletedBy TEXT COLLATE NOCASE,
-    DeletedOn TEXT,
-    Deleted INTEGER
-);
-
 CREATE TABLE IF NOT EXISTS dbo.FATURACAO_ConfigMultibanco (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
     CreatedBy TEXT COLLATE NOCASE,
@@ -465,19 +448,6 @@ CREATE TABLE IF NOT EXISTS dbo.ReferenciaGeradaDocFat (
     Servico INTEGER,
     IdExterno TEXT COLLATE NOCASE,
     Entidade TEXT COLLATE NOCASE
-);
-
-CREATE TABLE IF NOT EXISTS dbo.ReferenciaGeradaDocumento (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    IDDocumento TEXT COLLATE NOCASE,
-    Referencia TEXT COLLATE NOCASE,
-    CreatedOn TEXT,
-    CreatedBy TEXT COLLATE NOCASE,
-    ModifiedBy TEXT COLLATE NOCASE,
-    ModifiedOn TEXT,
-    DeletedBy TEXT COLLATE NOCASE,
-    DeletedOn TEXT,
-    Deleted INTEGER
 );
 
 CREATE TABLE IF NOT EXISTS dbo.FATURACAO_TipoTaxaDesconto (

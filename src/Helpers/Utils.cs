@@ -73,16 +73,6 @@ namespace Faturacao.Helpers
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
         }
 
-        /// <summary>
-        /// O texto do atributo Description do valor, ou o seu nome
-        /// </summary>
-        public static string GetEnumDescription(Enum valor)
-        {
-            var campo = valor.GetType().GetField(valor.ToString());
-            var atr = campo == null ? null : (System.ComponentModel.DescriptionAttribute)Attribute.GetCustomAttribute(campo, typeof(System.ComponentModel.DescriptionAttribute));
-            return atr != null ? atr.Description : valor.ToString();
-        }
-
         public static IEnumerable<List<T>> GetSplittedList<T>(List<T> lista, int tamanho)
         {
             for (int i = 0; i < lista.Count; i += tamanho)

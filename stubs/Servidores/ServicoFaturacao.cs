@@ -400,7 +400,7 @@ namespace Servidores
 
             Rota(app, "POST", V3 + "AnuladosOuTerminados", (e, ctx, b) =>
                 Ok(PorIds(e, b).Where(d => B(d, "Anulado") || (e.Natureza(d) == "D" && e.Pendente(d) == 0))
-                    .Select(d => new { IdCabecDoc = S(d, "IDdoc"), Anulado = B(d, "Anulado"), Fechado = !B(d, "Anulado") })));
+                    .Select(d => new { IdCabecDoc = S(d, "IDdoc"), Anulado = B(d, "Anulado") })));
             Rota(app, "POST", V3 + "Liquidacoes", (e, ctx, b) =>
                 Ok(PorIds(e, b).SelectMany(d => e.Liquidacoes(d).Select(x => x.recibo)).Distinct().Select(r => new
                 {

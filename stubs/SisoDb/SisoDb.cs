@@ -35,10 +35,8 @@ namespace SisoDb
     {
         bool Exists<T>(object id) where T : class;
         T GetById<T>(object id) where T : class;
-        IEnumerable<T> GetByIds<T>(params object[] ids) where T : class;
         ISisoQueryable<T> Query<T>() where T : class;
         ISession Insert<T>(T item) where T : class;
-        ISession InsertMany<T>(IEnumerable<T> items) where T : class;
         ISession Update<T>(T item) where T : class;
         ISession DeleteById<T>(object id) where T : class;
     }
@@ -133,11 +131,6 @@ namespace SisoDb
             return Le<T>(" WHERE Id = @p0", id).FirstOrDefault();
         }
 
-        public IEnumerable<T> GetByIds<T>(params object[] ids) where T : class
-        {
-            return ids.Select(id => GetById<T>(id)).Where(x => x != null).ToList();
-        }
-
         public ISisoQueryable<T> Query<T>() where T : class
         {
             return new Queryable<T>(Le<T>(""));
@@ -158,13 +151,6 @@ namespace SisoDb
             }
             using (var cmd = Comando("INSERT INTO " + Tabela<T>() + " (Id, Json) VALUES (@p0, @p1)", pId.GetValue(item), JsonConvert.SerializeObject(item)))
                 cmd.ExecuteNonQuery();
-            return this;
-        }
-
-        public ISession InsertMany<T>(IEnumerable<T> items) where T : class
-        {
-            foreach (var item in items)
-                Insert(item);
             return this;
         }
 

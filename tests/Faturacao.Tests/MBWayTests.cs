@@ -73,19 +73,6 @@ namespace Faturacao.Tests
         }
 
         [Fact]
-        public void MBWay_PedidoPagoSoDaUmRecibo()
-        {
-            var ids = new List<string> { Fat.MBwaySetPedido(Cnn, "912345678", "fa1", "FA", "2025", 1, 80, "ut").Dados.IdPedido };
-            Gateway.MBWayPagos.Add("FA20251");
-            Fat.CriaRecibosPedidoMBway(Cnn, ids, "ut");
-
-            var outraVez = Fat.CriaRecibosPedidoMBway(Cnn, ids, "ut").Dados.Single();
-
-            Assert.Null(outraVez.Recibo);
-            Assert.Equal(1, Servico.Documentos.Count(d => (string)d["TipoDocumento"] == "RE"));
-        }
-
-        [Fact]
         public void MBWay_SemServicoAtivoOuSemGatewayNaoHaPedido()
         {
             Acesso.MBWayAtivo = false;

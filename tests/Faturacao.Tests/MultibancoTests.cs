@@ -209,7 +209,7 @@ namespace Faturacao.Tests
                     MultibancoAutoStart.Shutdown();
 
                     string cnn = ComConfiguracao();
-                    new AcessoAoServico(cnn).Save(new AcessoServico(1, "500100200", "", "", true, false) { EndPoint_Alunos = "http://alunos/" });
+                    new AcessoAoServico(cnn).Save(new AcessoServico(1, "500100200", "", "", true, false) { EndPoint_Alunos = servidores.Endereco });
                     var servico = new IFThenpayAPIservice();
                     var aberta = servico.CriarReferenciaMBgenerica("333", "11111", DateTime.Today.Year, 50, 7, "teste").Dados.Referencia;
                     var faturada = servico.CriarReferenciaMBgenerica("333", "11111", DateTime.Today.Year, 50, 8, "teste").Dados.Referencia;

@@ -138,7 +138,7 @@ namespace Faturacao.Tests
                 }
                 finally
                 {
-                    MultibancoAutoStart.Shutdown();
+                    Program.Termina();
                 }
 
                 var guardada = new ReferenciaMBCandidaturaService().GetByIdCandidatura(7);

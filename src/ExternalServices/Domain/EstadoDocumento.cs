@@ -7,7 +7,6 @@ namespace Faturacao.ExternalServices.Domain
     {
         public string IdCabecDoc { get; set; }
         public bool Anulado { get; set; }
-        public bool Fechado { get; set; }
 
         public EstadoDocumento()
         {
