@@ -25,11 +25,6 @@ namespace ServiceStack.DataAnnotations
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class IgnoreAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Property)]
     public class DefaultAttribute : Attribute
     {
         public Type DefaultType { get; set; }

@@ -66,7 +66,7 @@ namespace ServiceStack.OrmLite
                 var schema = t.GetCustomAttribute<SchemaAttribute>();
                 def.Tabela = (schema != null ? schema.Name + "." : "") + (alias != null ? alias.Name : t.Name);
                 def.Colunas = t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.GetCustomAttribute<IgnoreAttribute>() == null)
+                    .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0)
                     .ToList();
                 def.ChavePrimaria = def.Colunas.FirstOrDefault(p => p.GetCustomAttribute<PrimaryKeyAttribute>() != null)
                     ?? def.Colunas.FirstOrDefault(p => string.Equals(p.Name, "Id", StringComparison.OrdinalIgnoreCase));

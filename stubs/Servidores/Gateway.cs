@@ -104,7 +104,7 @@ namespace Servidores
                     pedido.IdPedido = (estado.PedidosMBWay.Count + 1).ToString("D10", CultureInfo.InvariantCulture);
                     estado.PedidosMBWay.Add(pedido);
                 }
-                return Json(new { pedido.IdPedido, pedido.Valor, CodigoMoeda = "9782", Estado = "000", MsgDescricao = "Pedido Financeiro gerado com sucesso.", DataHora = DateTime.Now.ToString(FormatoData, CultureInfo.InvariantCulture) });
+                return Json(new { pedido.IdPedido, Estado = "000", MsgDescricao = "Pedido Financeiro gerado com sucesso." });
             });
 
             // The status of the requests of an MB WAY key: "000" once paid.

@@ -25,10 +25,7 @@ namespace SisoDb
         T FirstOrDefault();
         T FirstOrDefault(Expression<Func<T, bool>> predicate);
         bool Any();
-        bool Any(Expression<Func<T, bool>> predicate);
-        int Count();
         List<T> ToList();
-        T[] ToArray();
     }
 
     public interface ISession : IDisposable
@@ -70,10 +67,7 @@ namespace SisoDb
         public T FirstOrDefault() { return Itens.FirstOrDefault(); }
         public T FirstOrDefault(Expression<Func<T, bool>> predicate) { return Itens.FirstOrDefault(predicate.Compile()); }
         public bool Any() { return Itens.Any(); }
-        public bool Any(Expression<Func<T, bool>> predicate) { return Itens.Any(predicate.Compile()); }
-        public int Count() { return Itens.Count(); }
         public List<T> ToList() { return Itens.ToList(); }
-        public T[] ToArray() { return Itens.ToArray(); }
         public IEnumerator<T> GetEnumerator() { return Itens.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
