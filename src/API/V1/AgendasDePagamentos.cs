@@ -374,9 +374,8 @@ namespace Faturacao.API.V1
         /// </summary>
         public bool TodasAsLinhasDestePlanoTemWelroVioestaAgenda(AgendaPagamento Ag, int IdPlano)
         {
-            // All runs over every line of the agenda, not only this plan's lines. A single line of
-            // another plan makes this false, and an agenda with no lines makes it true.
-            bool AllHaveFatura = Ag.LinhasAgenda.All(x => x.IdPlano == IdPlano && !string.IsNullOrEmpty(x.Fatura));
+            // Only this plan's lines are looked at. A plan with no lines in the agenda makes it true.
+            bool AllHaveFatura = Ag.LinhasAgenda.Where(x => x.IdPlano == IdPlano).All(x => !string.IsNullOrEmpty(x.Fatura));
 
             return AllHaveFatura;
         }
@@ -839,8 +838,9 @@ namespace Faturacao.API.V1
                 Agenda.CopiaLinhasPlano(Plano.LinhasPlano);
 
                 // This rewrites each uninvoiced line in place to the first responsible's share.
-                // The returned list, with the other responsibles' lines, is not added here.
-                this.CriarLinhasResponsaveis(Agenda.LinhasAgenda, LstRespAluno);
+                // The other responsibles' lines of the returned list are added beside them.
+                var LinhasResp = this.CriarLinhasResponsaveis(Agenda.LinhasAgenda, LstRespAluno);
+                Agenda.LinhasAgenda.AddRange(LinhasResp.FindAll(x => !Agenda.LinhasAgenda.Exists(y => y.IdResponsavel == x.IdResponsavel && y.IdPlano == x.IdPlano && y.IdProduto == x.IdProduto && y.DataFaturacaoEsperada == x.DataFaturacaoEsperada)));
 
                 // Lines are ordered by plan, product and responsible, the same order used on every
                 // other path.
@@ -978,11 +978,13 @@ namespace Faturacao.API.V1
                 PlanosDePagamento ServicePlano = new PlanosDePagamento(CnnStr);
                 PlanoPagamento Plano = ServicePlano.Get(IdPlano);
 
-                // Agenda may still be null here when the plan does not exist. The line filter
-                // after the if then dereferences it.
+                // Agenda is still null here when the plan does not exist and the student has no
+                // agenda for the year; then there is nothing to re-split.
                 AgendaPagamento Agenda = Get(IdAluno, AnoLetivo);
                 if (Plano != null)
                     Agenda = AplicarPlano(Plano, Agenda, LstRespAluno, IdAluno, AnoLetivo, DataInicial, Nif, removerPlano, forceApply);
+                if (Agenda == null)
+                    return null;
 
                 // Lines with IdPlano 0 do not belong to any plan. Each is re-split over the
                 // current responsibles through AlterarLinhaAgenda, which saves on every change.
@@ -2020,7 +2022,8 @@ namespace Faturacao.API.V1
             {
                 L.AddRange(Ag.GetDocumentosNC(CnnStr));
             }
-            return L;
+            // As with debit notes, the documents are filtered again by date, both ends included.
+            return L.FindAll(x => x.DataDoc >= DataInicio && x.DataDoc <= DataFim);
         }
 
         #endregion
