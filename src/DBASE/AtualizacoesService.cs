@@ -4,6 +4,7 @@ using Faturacao.Logs;
 using Faturacao.Logs.Models;
 using InovarMais.Core;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace Faturacao.DBASE
@@ -26,9 +27,9 @@ namespace Faturacao.DBASE
         /// </summary>
         private Dictionary<string, Action<string, AcessoServico>> dictAtualizacoes = null;
         /// <summary>
-        /// Static, so the updates run once per process and not once per instance.
+        /// Static, so the updates run once per process for each company's connection and not once per instance.
         /// </summary>
-        private static bool runned = false;
+        private static ConcurrentDictionary<string, bool> runned = new ConcurrentDictionary<string, bool>();
         private static object gate = new object();
 
         public AtualizacoesService(string cnnIdent)
@@ -46,22 +47,22 @@ namespace Faturacao.DBASE
         {
             // Double-checked flag. The first check skips the lock once done, and the second stops
             // a thread that waited on the lock from running everything again.
-            if (runned) return;
+            if (runned.ContainsKey(_cnnIdent)) return;
             lock (gate)
             {
-                if (runned) return;
+                if (runned.ContainsKey(_cnnIdent)) return;
                 AcessoAoServico acesso =
                     new AcessoAoServico(_cnnIdent);
                 AcessoServico dadosAcesso = acesso.Get(1);
-                // Without access data nothing runs and runned stays false, so a later call tries
-                // again.
+                // Without access data nothing runs and the connection is not marked, so a later call
+                // tries again.
                 if (dadosAcesso == null) return; // se não estiver nada definido, não faz nada
                 foreach (string key in dictAtualizacoes.Keys)
                 {
                     // Each update checks its own log entry, so updates already done are skipped.
                     dictAtualizacoes[key].Invoke(key, dadosAcesso);
                 }
-                runned = true;
+                runned[_cnnIdent] = true;
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Faturacao.API.V1;
 using Faturacao.DBASE;
 using Faturacao.ExternalServices;
@@ -33,8 +32,6 @@ namespace Faturacao.Tests
         public void Atualizacoes_RealinhamTiposDocumentosESMTPUmaVez()
         {
             string cnn = BaseDados.Nova();
-            // uma vez por processo: outro teste pode já as ter corrido
-            typeof(AtualizacoesService).GetField("runned", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             var atualizacoes = new AtualizacoesService(cnn);
             // sem registo de acesso não faz nada
             atualizacoes.Run();
@@ -62,6 +59,12 @@ namespace Faturacao.Tests
             new AcessoAoServico(cnn).Save(lido);
             atualizacoes.VerificaServidorSMTP("Inovar_ATv4", lido);
             Assert.Equal("smtp-antigo.example", new AcessoAoServico(cnn).Get(1).EmailSMTP);
+
+            // outra empresa no mesmo processo também as corre
+            string outra = BaseDados.Nova();
+            new AcessoAoServico(outra).Save(new AcessoServico(1, "500300400", "", "", false, false) { EmailSMTP = "smtp-antigo.example" });
+            new AtualizacoesService(outra).Run();
+            Assert.Equal("mail.faturacao.example", new AcessoAoServico(outra).Get(1).EmailSMTP);
         }
     }
 }

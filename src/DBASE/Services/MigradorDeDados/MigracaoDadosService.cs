@@ -80,6 +80,11 @@ namespace Faturacao.DBASE.Services.MigradorDeDados
 
             string mensagemErroDocs = "";
             var lstRecibosPrimavera = wsDocs.GetLiquidacoes(ref mensagemErroDocs);
+            if (!string.IsNullOrEmpty(mensagemErroDocs))
+            {
+                result.Add(mensagemErroDocs);
+                return result;
+            }
 
             var dbmanager = new DocumentosLiquidacaoService();
 
@@ -207,6 +212,9 @@ namespace Faturacao.DBASE.Services.MigradorDeDados
             var wsLinhas = new WsFaturacaoDocumentosV2(this.Acesso);
             string mensagemErroLinhas = "";
             var lstLinhasPrimavera = wsLinhas.GetLinhasLiquidacoes(ref mensagemErroLinhas);
+            // Without the lines no receipt is migrated, or it would be saved without them for good.
+            if (!string.IsNullOrEmpty(mensagemErroLinhas))
+                throw new Exception(mensagemErroLinhas);
 
             Dictionary<string, List<LinhasLiquidacao>> dicLinhasFilhos
                 = new Dictionary<string, List<LinhasLiquidacao>>();
