@@ -68,7 +68,8 @@ namespace Faturacao
         {
             foreach (var p in pagamentos)
             {
-                new ReferenciaMBCandidaturaService().MarcarComoPago(p.Referencia, p.DtHrPagamento, "Multibanco");
+                if (!new ReferenciaMBCandidaturaService().MarcarComoPago(p.Referencia, p.DtHrPagamento, "Multibanco"))
+                    Console.WriteLine("Referência " + p.Referencia + ": erro: a data do pagamento não foi gravada");
                 var r = new FaturacaoService().AtualizaPreInscricaoPaga(cnn, p.Referencia);
                 var doc = r.Value;
                 new LogPagamentoMBService().Save(p.Referencia, p.DtHrPagamento, p.Valor, r.Ok ? "" : r.Message, "Multibanco",

@@ -25,6 +25,15 @@ namespace Faturacao.DBASE
         }
 
         /// <summary>
+        /// Número seguinte ao da última referência gerada para documentos, a semente de uma nova referência
+        /// </summary>
+        public int GetProximoNumero()
+        {
+            using (var dbConn = DBFactory.Open())
+                return dbConn.Select<ReferenciaGeradaDocFat>().Select(x => x.ID).DefaultIfEmpty(0).Max() + 1;
+        }
+
+        /// <summary>
         /// Id do documento -> a última referência gerada para ele
         /// </summary>
         public Dictionary<string, ReferenciaGeradaDocFat> DaDicIdDocMBDoDocumento(List<string> idsDocs)

@@ -75,7 +75,7 @@ namespace Faturacao.Tests
             var res = servico.CriarReferencia(new DateTime(2026, 2, 3), "doc-1", "A", 123.45, 17, "FT", "teste", null, "");
 
             Assert.True(res.Success, res.Message);
-            Assert.Matches("^2220017[0-9]{2}$", res.Dados);
+            Assert.Matches("^2220001[0-9]{2}$", res.Dados);
             var guardada = new BaseService().Get<ReferenciaGeradaDocFat>().Single();
             Assert.Equal(res.Dados.Substring(0, 3) + " " + res.Dados.Substring(3, 3) + " " + res.Dados.Substring(6), guardada.ReferenciaGerada);
             Assert.Equal("doc-1", guardada.IDDoc);
@@ -96,6 +96,10 @@ namespace Faturacao.Tests
             Assert.False(todas.Success);
             Assert.Single(todas.Dados);
             Assert.Equal(new[] { "doc-1", "doc-2" }, new BaseService().Get<ReferenciaGeradaDocFat>().Select(x => x.IDDoc));
+
+            // o mesmo número e valor noutra série: outra referência
+            var outraSerie = servico.CriarReferencia(new DateTime(2026, 2, 4), "doc-4", "B", 50, 18, "FT", "teste", null, "");
+            Assert.NotEqual(new BaseService().Get<ReferenciaGeradaDocFat>()[1].ReferenciaGerada.Replace(" ", ""), outraSerie.Dados);
         }
 
         [Fact]

@@ -70,9 +70,10 @@ namespace Faturacao.ExternalServices.Multibanco
         public APIResponse<string> CriarReferencia(DateTime dataDoc, string idDoc, string serieDoc, double valorDoc, int numeroDoc, string tipoDoc, string utilizadorLog, decimal? valorPagar, string processo)
         {
             Generator _generator = new Generator();
-            // The document number is used as the reference seed, and the value passed is the
-            // document total; valorPagar and processo are ignored here.
-            Generator.GeneratorResult result = _generator.Generate(_conf.Entidade, _conf.Subentidade, numeroDoc.ToString(), (decimal)valorDoc);
+            // The seed is the next number of the references generated for documents, so documents
+            // of other series or years with the same number and amount get other references. The
+            // value passed is the document total; valorPagar and processo are ignored here.
+            Generator.GeneratorResult result = _generator.Generate(_conf.Entidade, _conf.Subentidade, new ReferenciasDocService().GetProximoNumero().ToString(), (decimal)valorDoc);
 
             if (result.Success)
             {
@@ -276,6 +277,8 @@ namespace Faturacao.ExternalServices.Multibanco
 
             string erroC = "";
             var lstHis = _fatDocs.GetDocumentosHistorico(ref erroC, filtrosImp);
+            if (!string.IsNullOrEmpty(erroC))
+                throw new Exception(erroC);
 
             // Only documents that still have an open balance and are not cancelled can be paid
             // through a receipt.
@@ -284,6 +287,8 @@ namespace Faturacao.ExternalServices.Multibanco
             {
                 var idsVparC = lstHistC.Select(x => x.Iddoc).ToList();
                 var vlsPendentesC = _fatDocs.ValorPendente(idsVparC, true, out erroC);
+                if (!string.IsNullOrEmpty(erroC))
+                    throw new Exception(erroC);
 
                 Dictionary<string, ValorPendente> mapaValoresPendentes = new Dictionary<string, ValorPendente>();
                 foreach (var vpendente in vlsPendentesC)

@@ -71,14 +71,13 @@ namespace Faturacao.ExternalServices.Multibanco
                 // and in the saved amount.
                 if (valorPagar != null)
                     valor = valorPagar.Value;
-                // Strips both separators so the amount becomes digits only, e.g. 12.50 becomes
-                // "1250"; the scale of the decimal decides how many digits follow, so 12.5 gives
-                // "125".
-                string valorStr = valor.ToString().Replace(",", "").Replace(".", "");
+                // Two decimals, then both separators stripped so the amount becomes digits only,
+                // e.g. 12.5 becomes "1250".
+                string valorStr = valor.ToString("0.00").Replace(",", "").Replace(".", "");
 
                 // Referencia
 
-                string referenciaGerada = ERVMZHelper.ReferenciaMB(entidade, "2022" + processo.PadLeft(4, '0'), mes.ToString(), valorStr);
+                string referenciaGerada = ERVMZHelper.ReferenciaMB(entidade, dataDoc.Year + processo.PadLeft(4, '0'), mes.ToString(), valorStr);
 
                 // Save
 
@@ -132,7 +131,7 @@ namespace Faturacao.ExternalServices.Multibanco
                 ReferenciaGeradaAuxDois = "",
                 TaxaDeCambio = 0,
                 Servico = 2,
-                IdExterno = "",
+                IdExterno = idExterno,
                 Entidade = entidade
             };
 

@@ -123,21 +123,21 @@ namespace Faturacao.ExternalServices.Multibanco
                 // para não bloquear o thread do Start() nem a app.
                 if (!_estadoCarregadoDaBD)
                 {
-                    // Set before the read, so a failed read is not retried on later ticks. Those
-                    // ticks keep the in-memory value, which starts null and is only replaced by a
-                    // successful query.
-                    _estadoCarregadoDaBD = true;
+                    // Set only after a successful read, so a failed read is tried again on the
+                    // next tick.
                     try
                     {
                         var conn = SQL.GetConnectionString(BdItem.INOVARMAIS);
                         var acesso = new API.V1.AcessoAoServico(conn).Get(1);
                         if (acesso != null && acesso.UltimaExecucaoPolling != null)
                             _ultimaExecucaoBemSucedida = acesso.UltimaExecucaoPolling;
+                        _estadoCarregadoDaBD = true;
                     }
                     catch
                     {
-                        // Falha a ler da BD — a execução segue com _ultimaExecucaoBemSucedida = null
-                        // e a consulta começa no dia de hoje.
+                        // Falha a ler da BD — esta execução não consulta nem grava a data, para não
+                        // perder a última execução gravada; o próximo ciclo volta a ler.
+                        return;
                     }
                 }
 
@@ -151,8 +151,8 @@ namespace Faturacao.ExternalServices.Multibanco
                 }
                 else
                 {
-                    // Used when nothing was read from the database, including when that read
-                    // failed. Payments received before today's midnight are then not requested.
+                    // Used when the database holds no last run. Payments received before today's
+                    // midnight are then not requested.
                     dataInicio = DateTime.Today;
                 }
 

@@ -132,8 +132,9 @@ namespace Faturacao.DBASE.Services.Multibanco
         private Dictionary<string, IReferenciasMultibanco> GetDictServicosDefault()
         {
             // Built once and reused until SaveConfiguracao clears it.
-            if (DefaultServices != null)
-                return DefaultServices;
+            var servicos = DefaultServices;
+            if (servicos != null)
+                return servicos;
 
             var dictDefServices   = new Dictionary<string, IReferenciasMultibanco>();
 

@@ -161,11 +161,12 @@ namespace Faturacao.DBASE.Services.Multibanco
 
         /// <summary>
         /// Soft-deletes the application's unpaid references, leaving invoiced ones untouched.
-        /// Errors are swallowed. An id of 0 returns at once without touching anything.
+        /// Returns false on any exception instead of throwing. An id of 0 returns at once without
+        /// touching anything.
         /// </summary>
-        public void AnularReferenciasNaoPagasDaCandidatura(int idCandidatura, string utilizadorLog)
+        public bool AnularReferenciasNaoPagasDaCandidatura(int idCandidatura, string utilizadorLog)
         {
-            if (idCandidatura == 0) return;
+            if (idCandidatura == 0) return true;
 
             using (var dbConn = DBFactory.Open())
             {
@@ -177,17 +178,18 @@ namespace Faturacao.DBASE.Services.Multibanco
                         DeletedBy = utilizadorLog,
                         DeletedOn = DateTime.Now
                     }, x => new { x.Deleted, x.DeletedBy, x.DeletedOn }, z => z.IdCandidatura == idCandidatura && (z.IdDocumento == null || z.IdDocumento == "") && !z.Deleted);
+                    return true;
                 }
-                catch { }
+                catch { return false; }
             }
         }
 
         /// <summary>
         /// Records the payment date on every live, uninvoiced row carrying this reference. Rows
-        /// already linked to a document keep their earlier payment data. Any failure, including a
-        /// database error, is swallowed, so callers cannot tell whether the update happened.
+        /// already linked to a document keep their earlier payment data. Returns false on any
+        /// failure, including a database error, instead of throwing.
         /// </summary>
-        public void MarcarComoPago(string referencia, string dtHrPagamento, string utilizadorLog)
+        public bool MarcarComoPago(string referencia, string dtHrPagamento, string utilizadorLog)
         {
             try
             {
@@ -208,8 +210,9 @@ namespace Faturacao.DBASE.Services.Multibanco
                         ModifiedOn = DateTime.Now
                     }, x => new { x.DataPagamento, x.ModifiedBy, x.ModifiedOn }, z => z.Referencia == referencia && (z.IdDocumento == null || z.IdDocumento == "") && !z.Deleted);
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>
