@@ -502,8 +502,9 @@ namespace Faturacao.Services
 
                                 //aplicar novo plano apenas para pagamentos em falta
                                 DateTime dataInicio = atividade.DataFim ?? DateTime.Now;
-                                // The agenda this call returns is not checked here.
-                                agendaService.AplicarPlano(grupoPlanoAluno.PlanoDepois, fkAluno, anoLetivoAplicar, dataInicio, nifAluno, false, true, stringConn, utilizadorLog, dadosSTAFEndPointPublic);
+                                // No agenda back means the plan does not exist: the change is an error.
+                                if (agendaService.AplicarPlano(grupoPlanoAluno.PlanoDepois, fkAluno, anoLetivoAplicar, dataInicio, nifAluno, false, true, stringConn, utilizadorLog, dadosSTAFEndPointPublic) == null)
+                                    throw new Exception("o plano não existe");
                                                                
 
                                 foreach (int fkAtividadeAlterar in grupoPlanoAluno.IdsOutras)

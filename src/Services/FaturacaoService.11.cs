@@ -112,11 +112,17 @@ namespace Faturacao.Services
             }
 
             // Old plans are removed before the new ones are written; if removal fails, nothing new
-            // is scheduled and the removal error is returned.
+            // is scheduled and the removal error is returned. Students that do not get the new plan
+            // get the old one back.
             var resultadoRemoverAntigos = ProcessaRemocaoAtividadeExtra(lstAntigosParaRemover, false, TipoLogAtividadePlano.Tipo.Remocao, false, utilizadorLog);
             if (!resultadoRemoverAntigos.Ok) return resultadoRemoverAntigos;
 
             var resultadoAdicionarNovos = GravaAgendamentoFaturacaoAtividadesExtra(lstNovos, false, TipoLogAtividadePlano.Tipo.Alteracao, utilizadorLog);
+            if (!resultadoAdicionarNovos.Ok)
+            {
+                var comPlanoNovo = new HashSet<string>(lstNovos.Select(x => x.FkPlano).Distinct().SelectMany(p => apiAgenda.GetAgendasComPlano(p).FindAll(x => x.AnoLetivo == anoLetivo).Select(x => p + "|" + x.IdAluno)));
+                GravaAgendamentoFaturacaoAtividadesExtra(lstAntigosParaRemover.Where((x, i) => !comPlanoNovo.Contains(lstNovos[i].FkPlano + "|" + x.FkAluno)).ToList(), false, TipoLogAtividadePlano.Tipo.Alteracao, utilizadorLog);
+            }
             return resultadoAdicionarNovos;
         }
 

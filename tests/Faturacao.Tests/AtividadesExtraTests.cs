@@ -191,6 +191,12 @@ namespace Faturacao.Tests
             Assert.Equal(new[] { "11|9", "11|10" }, Linhas());
             Assert.True(Servico.ProcessaRemocaoAtividadeExtra(new List<AtividadesExtraAluno> { Inscricao(2, "Judo", "2025-10-01") }, "ut").Ok);
             Assert.Equal(new[] { "11|9", "10|10" }, Linhas());
+
+            // sem o plano que fica, a mudança é um erro
+            Servico.GravaAgendamentoFaturacaoAtividadesExtra(new List<AtividadesExtraAluno> { Inscricao(2, "Judo") }, "ut");
+            using (var s = new DB(Cnn).GetSession())
+                s.DeleteById<PlanoPagamento>(10);
+            Assert.False(Servico.ProcessaRemocaoAtividadeExtra(new List<AtividadesExtraAluno> { Inscricao(2, "Judo", "2025-10-01") }, "ut").Ok);
         }
 
         [Fact]
@@ -219,6 +225,12 @@ namespace Faturacao.Tests
 
             alteracoes.Remove(2);
             Assert.Equal("Não existem agenda no ano letivo para aplicar alterações", Servico.ProcessaAlteracaoPlanoAtividadeExtra(alteracoes, "ut").Message);
+
+            // um plano novo que não existe: o aluno fica com o antigo
+            Atividades.SaveConfAtividadePlano(2025, new List<AtividadeExtraPlano> { new AtividadeExtraPlano(1, 12, "") }, "ut");
+            Servico.GravaAgendamentoFaturacaoAtividadesExtra(new List<AtividadesExtraAluno> { Inscricao(1, "Natação") }, "ut");
+            Assert.False(Servico.ProcessaAlteracaoPlanoAtividadeExtra(new Dictionary<int, AtividadeExtraPlano> { { 1, new AtividadeExtraPlano(1, 99, "Natação") { FkPlanoAntigo = 12 } } }, "ut").Ok);
+            Assert.Equal(new[] { "12|" + DateTime.Today.AddMonths(1).Month }, Linhas());
         }
 
         [Fact]
