@@ -27,9 +27,10 @@ namespace Faturacao.Services
             AnoLetivo = anoLetivo;
 
             ApiAcesso = new AcessoAoServico(CnnIdent);
-            // Unlike the other services, a missing access record is not replaced here, so a null
-            // DadosAcesso reaches the web-service client as is.
+            // A missing access record is replaced by an empty one, as in MultasServices.
             DadosAcesso = ApiAcesso.Get(1);
+            if (DadosAcesso == null)
+                DadosAcesso = new AcessoServico(0, "", "", "", false, false);
         }
 
 
@@ -91,7 +92,8 @@ namespace Faturacao.Services
                 var montanteTotalDivida = montante + montanteNcredito;
 
                 // The due date must be in "dd-MM-yyyy" form. Any other number of parts skips the
-                // document. A part that fails to parse becomes 0, and new DateTime then throws.
+                // document. A part that fails to parse becomes 0; a date that does not exist skips
+                // the document.
                 var string_datas = doc.DataVencStr.Split('-');
 
 
@@ -104,7 +106,9 @@ namespace Faturacao.Services
                 int.TryParse(string_datas[1], out mesVenc);
                 int.TryParse(string_datas[2], out anoVenc);
 
-                var dataVenc = new DateTime(anoVenc, mesVenc, diaVenc);
+                DateTime dataVenc;
+                try { dataVenc = new DateTime(anoVenc, mesVenc, diaVenc); }
+                catch (ArgumentOutOfRangeException) { continue; }
 
                 var multaParaCobrar = GetMulta(dataVenc, confMultas);
 

@@ -424,8 +424,10 @@ namespace Faturacao.Services
             ExternalServices.WebServiceFaturacao.Documentos.WsFaturacaoDocumentosV3 wsDocumentosAtuais = new ExternalServices.WebServiceFaturacao.Documentos.WsFaturacaoDocumentosV3(sisConfig);
             string erroDocsAtuais = "";
             // The current cancelled or closed state of each source document is fetched so the note
-            // builder can take it into account. Any error text returned here is not checked.
+            // builder can take it into account. Without it no note is built.
             var lstDocsAtuais = wsDocumentosAtuais.GetDocsAnuladosOuTerminados(dicDoc.Keys.ToList(), out erroDocsAtuais);
+            if (!string.IsNullOrEmpty(erroDocsAtuais))
+                throw new Exception(erroDocsAtuais);
 
 
             foreach (var doc in lstDocsAtuais)

@@ -256,6 +256,8 @@ namespace Faturacao.Services
             string ErroServico = "";
             List<ExtratoDocumentosContaCorrente> lst_aux =
                 Ws.GetExtratoDocumentosContaCorrente(NifProcurar, DataInicio, DataFim, out ErroServico, ignoraDetalhesLiq, false);
+            if (!string.IsNullOrEmpty(ErroServico))
+                throw new Exception(ErroServico);
 
             if (lst_aux == null)
                 return lstEstruturada;

@@ -66,15 +66,14 @@ namespace Faturacao.Services
             request.AddParameter("endDate", Filtro.DataFim.ToString("dd-MM-yyyy"));
 
             IRestResponse<List<Extrato>> respResposta = host.Execute<List<Extrato>>(request);
-            // A 404, any other non-OK status and a null body all give an empty list, so the caller
-            // cannot tell "no movements" from a failed call.
+            // A 404 and a null body give an empty list; any other non-OK status is a failed call.
             if (respResposta.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 return new List<ContaCorrenteEstruturada>();
             }
             else if (respResposta.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                return new List<ContaCorrenteEstruturada>();
+                throw new Exception("Erro SAGE HTTP " + (int)respResposta.StatusCode + ": " + (respResposta.ErrorMessage ?? respResposta.Content));
             }
             else if (respResposta.Data == null)
             {

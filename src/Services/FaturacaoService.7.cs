@@ -328,6 +328,10 @@ namespace Faturacao.Services {
 			var resp = new APIResponse<List<MBWayRespEstado.Pedido>>();
 			var cService = new AcessoAoServico(cnnIdent);
 			var dados = cService.Get(1);
+			if (dados == null) {
+				resp.SetValores(null, false, "Sem dados de acesso", "", HttpStatusCode.BadRequest);
+				return resp;
+			}
 
 			var ws = new WsMBwayService();
 			var result = ws.GetEstadoPedidos(dados.MBwayKey, idsPedidos);
@@ -379,9 +383,12 @@ namespace Faturacao.Services {
 				utilizador,
 				serie
 				);
-			// Success stays false and Dados null when the service returns no document.
+			// Success stays false and Dados null when the service returns no document; its error is
+			// the message.
 			if (docRecibo != null)
 				resp.Success = true;
+			else
+				resp.Message = erro;
 			resp.Dados = docRecibo;
 			return resp;
 		}

@@ -42,6 +42,8 @@ namespace Faturacao.Services
             var filtro = new DadosFiltro((List<string>)null, dataInicial, dataFinal, true,
                                             tiposDoc, (List<string>)null, DadosFiltro.DataPesquisa.DataDoc);
             var documentos = ws.GetDocumentosHistorico(ref erros, filtro);
+            if (!string.IsNullOrEmpty(erros))
+                throw new Exception(erros);
 
             //remover documentos anulados
             if (!incluirAnulados)

@@ -404,6 +404,8 @@ namespace Faturacao.Services
         {
             AcessoAoServico api = new AcessoAoServico(cnnIdent);
             AcessoServico Acesso = api.Get(1);
+            if (Acesso == null)
+                return null;
 
             // These document types are printed through the receipt path, which puts the documents
             // together in one PDF.

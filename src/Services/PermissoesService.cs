@@ -218,11 +218,12 @@ namespace Faturacao.Services
             DataTable dt = SQL.Q(CnnUtilizadores, QR, SQL.EmptyParam);
             var lst = new List<Funcionario>();
             var existing = new HashSet<string>();
+            // Users with a Docente profile in any of their rows.
+            var IdsPerfilDocente = new HashSet<int>(dt.Rows.Cast<DataRow>().Where(r => r.Try("NomePerfil", "").Contains("Docente")).Select(r => r.Try("PK_Funcionario", 0)));
             foreach (DataRow dr in dt.Rows)
             {
                 var fkFunc = dr.Try("PK_Funcionario", 0);
                 var nome = dr.Try("Nome");
-                var nomePerfil = dr.Try("NomePerfil", "");
 
                 // A user with several profiles comes back once per profile; id plus name removes
                 // those repeats.
@@ -230,9 +231,9 @@ namespace Faturacao.Services
                 if (existing.Contains(key))
                     continue;
 
-                // Teachers, found by profile name or by a teacher link, are dropped unless they
-                // also hold the administrative profile.
-                if (nomePerfil.Contains("Docente") || IdDocentes.Contains(fkFunc))
+                // Teachers, found by a Docente profile in any row or by a teacher link, are dropped
+                // unless they also hold the administrative profile.
+                if (IdsPerfilDocente.Contains(fkFunc) || IdDocentes.Contains(fkFunc))
                 {
                     if (!UtilzPerfilPessoalAdministrativo.Contains(fkFunc))
                         continue;

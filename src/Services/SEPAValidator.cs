@@ -67,12 +67,13 @@ namespace Faturacao.Services
             settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
             settings.ValidationEventHandler += new ValidationEventHandler(SettingsValidationEventHandler);
 
-            // This reader is never disposed, so the file stays open until it is collected.
-            XmlReader MyValReader = XmlReader.Create(XmlPath, settings);
-
-            // Parse the XML file using XmlReader.
-            while (MyValReader.Read())
+            // The reader is disposed when the file is read, or when reading throws.
+            using (XmlReader MyValReader = XmlReader.Create(XmlPath, settings))
             {
+                // Parse the XML file using XmlReader.
+                while (MyValReader.Read())
+                {
+                }
             }
 
             this.RaiseEvent(EventArgs.Empty);

@@ -196,6 +196,9 @@ namespace Faturacao.Tests
             Assert.Equal(new object[] { "NC", "N", "C211", "011", 6.0, "Ref.Doc. FA P/1" }, new object[] { nota.TipoDocumento, nota.Serie, nota.Cliente.Nif, nota.MotivoEs, nota.TotalDocumento, nota.Obs });
             Assert.Empty(Fs.GeraListaNotasDeCredito(new DateTime(2025, 10, 31), agendas, Cnn, false, "NC"));
             Assert.Empty(Fs.GeraListaNotasDeCredito(new DateTime(2025, 10, 4), agendas, Cnn, true, "NC"));
+            // sem os estados dos documentos não há notas
+            Servico.Contas.Clear();
+            Assert.Throws<Exception>(() => Fs.GeraListaNotasDeCredito(new DateTime(2025, 10, 31), agendas, Cnn, true, "NC"));
         }
     }
 }

@@ -80,6 +80,9 @@ namespace Faturacao.Tests
             Assert.Equal(new[] { "PR0001|FA|9|240", "PR0001|FA|10|120", "PR0001|NC|9|-50", "PR0002|FA|9|20" },
                 mapa.Select(x => x.Referencia + "|" + x.TipoDoc + "|" + x.Mes + "|" + x.TotalLinha));
             Assert.Null(srv.GetDadosParaEstatisticas(De, Ate, TipoMapa.ArtigoDocumento, true, new List<string>()));
+            // o serviço recusa: é um erro, não um mapa vazio
+            Servico.Contas.Clear();
+            Assert.Throws<Exception>(() => srv.GetDadosParaEstatisticas(De, Ate, TipoMapa.ArtigoDocumento, true, new List<string> { "FA", "NC" }));
         }
     }
 }

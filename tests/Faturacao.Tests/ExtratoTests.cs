@@ -140,6 +140,9 @@ namespace Faturacao.Tests
             Assert.Equal(new[] { 50.0, 0 }, ana.LinhasDetalhe.Select(x => x.Pendente));
             Assert.Equal(new[] { "245678901", "256789012" }, Fat.GetContaCorrenteGeral(Cnn, "", Set1, Set30, true, false).Select(x => x.LinhaCabecalho.NifCliente));
             Assert.Empty(Fat.GetContaCorrenteGeral(Cnn, "999999990", Set1, Set30, true, false));
+            // o SAGE recusa: é um erro, não um extrato vazio
+            Servico.Tokens.Clear();
+            Assert.Throws<Exception>(() => Fat.GetContaCorrenteGeral(Cnn, "", Set1, Set30, true, false));
         }
 
         [Fact]

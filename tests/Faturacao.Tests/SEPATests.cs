@@ -99,6 +99,8 @@ namespace Faturacao.Tests
             Assert.Contains("de89370400440532013000", msg);
             Assert.Contains("Linha: " + linha("DE89370400440532013000") + "\r\n", msg);
             Assert.Single(msg.Split("Erro: ", StringSplitOptions.RemoveEmptyEntries));
+            // lido, o ficheiro fica livre
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }
