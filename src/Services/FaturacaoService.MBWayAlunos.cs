@@ -136,9 +136,9 @@ namespace Faturacao.Services {
 			// result on every path.
 			if (nif == "0" || (!Faturacao.Helpers.Utils.IsNumeric(nif))) return "";
 
-			var aluno = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
+			var sql = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
 
-			var dt = Q(BdItem.Faturacao, aluno, Parameter<string>("nif", nif.EscapeToSql()));
+			var dt = Q(BdItem.Faturacao, sql, Parameter<string>("nif", nif.EscapeToSql()));
 			if (dt.Rows.Count == 0) {
 				return "";
 			}
@@ -158,9 +158,9 @@ namespace Faturacao.Services {
 			if (nif == "0" || (!Faturacao.Helpers.Utils.IsNumeric(nif))) return "";
 
 
-			var aluno = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
+			var sql = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
 
-			var dt = Q(BdItem.Faturacao, aluno, Parameter<string>("nif", nif.EscapeToSql()));
+			var dt = Q(BdItem.Faturacao, sql, Parameter<string>("nif", nif.EscapeToSql()));
 			if (dt.Rows.Count == 0) {
 				return "";
 			}
@@ -179,9 +179,9 @@ namespace Faturacao.Services {
 			if (nif == "0" || (!Faturacao.Helpers.Utils.IsNumeric(nif))) return "";
 
 
-			var aluno = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
+			var sql = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE NFiscal = @nif ";
 
-			var dt = Q(BdItem.Faturacao, aluno, Parameter<string>("nif", nif.EscapeToSql()));
+			var dt = Q(BdItem.Faturacao, sql, Parameter<string>("nif", nif.EscapeToSql()));
 			if (dt.Rows.Count == 0) {
 				return "";
 			}
@@ -190,9 +190,9 @@ namespace Faturacao.Services {
 
 		public string GetNumeroProcessoAluno(int idAluno) {
 
-			var aluno = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE PK_IdentAluno = @idAluno ";
+			var sql = @"SELECT NumeroProcesso FROM I_IdentAluno WHERE PK_IdentAluno = @idAluno ";
 
-			var dt = Q(BdItem.Faturacao, aluno, Parameter<int>("idAluno", idAluno));
+			var dt = Q(BdItem.Faturacao, sql, Parameter<int>("idAluno", idAluno));
 			if (dt.Rows.Count == 0) {
 				return "";
 			}
@@ -397,9 +397,9 @@ namespace Faturacao.Services {
 
 
 		public Tuple<string, string> GetNumeroProcessoNifAluno(string cnnIdent, int idAluno) {
-			var aluno = @"SELECT NumeroProcesso, NFiscal FROM I_IdentAluno WHERE PK_IdentAluno = @idAluno ";
+			var sql = @"SELECT NumeroProcesso, NFiscal FROM I_IdentAluno WHERE PK_IdentAluno = @idAluno ";
 
-			var dt = Q(cnnIdent, aluno, Parameter<int>("idAluno", idAluno));
+			var dt = Q(cnnIdent, sql, Parameter<int>("idAluno", idAluno));
 			if (dt.Rows.Count == 0) {
 				// Returns null, not empty strings, when the student does not exist.
 				return null;

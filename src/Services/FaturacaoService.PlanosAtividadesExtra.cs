@@ -168,7 +168,7 @@ namespace Faturacao.Services
 
             foreach (int fkAluno in dicPlanosAplicarPorAluno.Keys)
             {
-                List<AtividadeExtraAlunosPlano> lstAvisosFinais = dicPlanosAplicarPorAluno[fkAluno];
+                List<AtividadeExtraAlunosPlano> planosAluno = dicPlanosAplicarPorAluno[fkAluno];
                 //verificar se já ja em grupos de planos para ver se tem planos alterados
                 if(gruposPlanoAluno != null)
                 {
@@ -218,7 +218,7 @@ namespace Faturacao.Services
                 }
 
                 //aplicar plano à agenda
-                foreach (AtividadeExtraAlunosPlano plano in lstAvisosFinais)
+                foreach (AtividadeExtraAlunosPlano plano in planosAluno)
                 {
                     string mensagemProcesso = string.Format("Processo:{0}, Atividade:{1}, Plano:{2}", plano.NumProcesso, plano.DescricaoAtividade, plano.DescricaoPlano);
                     string nif;
@@ -405,11 +405,11 @@ namespace Faturacao.Services
 
             foreach (int fkAluno in dicPlanosApagarPorAluno.Keys)
             {
-                List<AtividadeExtraAlunosPlano> lstAvisosFinais = dicPlanosApagarPorAluno[fkAluno];
+                List<AtividadeExtraAlunosPlano> planosAluno = dicPlanosApagarPorAluno[fkAluno];
                                       
 
                 //apagar relação atividade plano aluno
-                foreach (AtividadeExtraAlunosPlano plano in lstAvisosFinais)
+                foreach (AtividadeExtraAlunosPlano plano in planosAluno)
                 {
                     string mensagemProcesso = string.Format("Processo:{0}, Atividade:{1}, Plano:{2}", plano.NumProcesso, plano.DescricaoAtividade, plano.DescricaoPlano);
                     try

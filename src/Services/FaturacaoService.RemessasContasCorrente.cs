@@ -276,9 +276,9 @@ namespace Faturacao.Services
                                     );
             DateTime now_aux = DateTime.Now;
 
-            Dictionary<string, List<LinhaPendentes>> stringListDictionary = new Dictionary<string, List<LinhaPendentes>>();
+            Dictionary<string, List<LinhaPendentes>> dcIdDocLinhasDocumento = new Dictionary<string, List<LinhaPendentes>>();
             if (carregarLinhas)
-                stringListDictionary = GetDcIdDocLinhasDocumento(DataInicio, DataFim, CnnIdent);
+                dcIdDocLinhasDocumento = GetDcIdDocLinhasDocumento(DataInicio, DataFim, CnnIdent);
 
             Dictionary<string, List<LinhasLiq>> lstDetalhesRecLocal = new Dictionary<string, List<LinhasLiq>>();
             if (!ignoraDetalhesLiq)
@@ -329,12 +329,12 @@ namespace Faturacao.Services
             List<string> lstDocsDebito = lstTiposDoc.FindAll(x => x.Natureza == "D").Select(x => x.Documento).ToList();
             List<string> lstDocsCredito = lstTiposDoc.FindAll(x => x.Natureza == "C").Select(x => x.Documento).ToList();
             bool BoolExistemPendentes = lst_aux.Exists(x => hashTiposInternos.Contains(x.TipoDoc));
-            Dictionary<string, List<LinhaPendentes>> idDocLinhasPen = new Dictionary<string, List<LinhaPendentes>>();
+            Dictionary<string, List<LinhaPendentes>> nifLinhasPen = new Dictionary<string, List<LinhaPendentes>>();
 
             // Pending lines are fetched only when lines are requested and at least one internal
             // document type is present.
             if (carregarLinhas & BoolExistemPendentes)
-                idDocLinhasPen = GetDcNifLinhasPendendentes(CnnIdent);
+                nifLinhasPen = GetDcNifLinhasPendendentes(CnnIdent);
 
             foreach (var Nif in lstNifs)
             {
@@ -410,9 +410,9 @@ namespace Faturacao.Services
                     {
                         // Pending lines are keyed by NIF. Obs holds only this document's
                         // descriptions, but ListaPen receives every pending line of the client.
-                        if (idDocLinhasPen.ContainsKey(cc.NifCliente))
+                        if (nifLinhasPen.ContainsKey(cc.NifCliente))
                         {
-                            List<LinhaPendentes> val = idDocLinhasPen[cc.NifCliente];
+                            List<LinhaPendentes> val = nifLinhasPen[cc.NifCliente];
                             List<string> lst_Descricoes =
                                 val.FindAll(x => x.IdDoc == cc.IdDoc).Select(y => y.Descricao).ToList();
                             cc.Obs = string.Join("; ", lst_Descricoes);
@@ -423,9 +423,9 @@ namespace Faturacao.Services
                     {
                         // Sales lines are keyed by IdDoc and their descriptions are joined one per
                         // line.
-                        if (stringListDictionary.ContainsKey(cc.IdDoc))
+                        if (dcIdDocLinhasDocumento.ContainsKey(cc.IdDoc))
                         {
-                            List<LinhaPendentes> val = stringListDictionary[cc.IdDoc];
+                            List<LinhaPendentes> val = dcIdDocLinhasDocumento[cc.IdDoc];
                             List<string> lst_Descricoes =
                                 val.FindAll(x => x.IdDoc == cc.IdDoc).Select(y => y.Descricao).ToList();
                             cc.Obs = string.Join(Environment.NewLine, lst_Descricoes);

@@ -261,8 +261,8 @@ namespace Faturacao.Services
             var todas = dcIdAlunoAtiv.Values.SelectMany(x => x);
             var planosDistintos = todas.Select(x => x.FkPlano).Distinct().ToList();
 
-            string query = InovarMais.Core.SQL.GetConnectionString(BdItem.Faturacao);
-            var serMAT = new PlanosDePagamento(query);
+            string strCon = InovarMais.Core.SQL.GetConnectionString(BdItem.Faturacao);
+            var serPlanos = new PlanosDePagamento(strCon);
             var serAE = new AtividadesExtraService();
 
             var dcRep = serAE.GetDictIdPlanoAtividadesRepeticoes(planosDistintos);
@@ -270,7 +270,7 @@ namespace Faturacao.Services
             var idsRepetidos = new HashSet<int>();
             foreach (var kv in dcRep) idsRepetidos.UnionWith(kv.Value.Select(y => y.FkPlanoRepeticao));
 
-            var dcNomes = serMAT.GetDcPorIds(idsRepetidos.ToList());
+            var dcNomes = serPlanos.GetDcPorIds(idsRepetidos.ToList());
 
             foreach (var kvAluno in dcIdAlunoAtiv)
             {
@@ -280,12 +280,12 @@ namespace Faturacao.Services
                 foreach (var pkPlano in planosAluno)
                 {
                     var deste = lista.FindAll(x => x.FkPlano == pkPlano);
-                    var numAtiv = deste.Select(x => x.FkAtividade).Distinct().ToList();
+                    var idsAtiv = deste.Select(x => x.FkAtividade).Distinct().ToList();
                     // Distinct activities are counted, so the same activity listed twice under one
                     // plan does not count as a repetition.
-                    if (numAtiv.Count > 1)
+                    if (idsAtiv.Count > 1)
                     {
-                        int numeroRepeticoes = numAtiv.Count;
+                        int numeroRepeticoes = idsAtiv.Count;
                         if (!dcRep.ContainsKey(pkPlano)) continue;
 
                         var regras = dcRep[pkPlano];
