@@ -206,7 +206,7 @@ namespace Faturacao.Services
                 var linhaDoc = new LinhasDocumento()
                 {
                     Descricao = "Multa referente ao documento " + doc.Doc,
-                    Referencia = "PR0006",
+                    Referencia = FaturacaoService.CODPRODUTO_MULTAS,
                     Quantidade = 1,
                     Valor = ValorMulta
 

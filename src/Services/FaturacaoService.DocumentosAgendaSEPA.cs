@@ -504,8 +504,7 @@ namespace Faturacao.Services
             DateTime DataCobranca = DateTime.Now;
             CEPAservice cSepaServ = new CEPAservice();
 
-            string BasePathDir = PhysicalWebPath;
-            string VirtualDir = Path.Combine(BasePathDir, "FICHEIROS_SEPA");
+            string VirtualDir = Path.Combine(PhysicalWebPath, "FICHEIROS_SEPA");
             if (!Directory.Exists(VirtualDir)) Directory.CreateDirectory(VirtualDir);
 
             FichSEPA fSepaServ = new FichSEPA(CnnIdent);
@@ -609,9 +608,7 @@ namespace Faturacao.Services
             }
 
             DadosFicheiroBanco dFicheiroBanco = new DadosFicheiroBanco(DataCobranca, fSepa.MsgId, dadosCredor.NomeCredor, LstInfPagamentos);
-            string result = cSepaServ.GeraFicheiroSEPA_XML(dFicheiroBanco, nifEscola, dadosCredor.IdCredor);
-
-            return result;
+            return cSepaServ.GeraFicheiroSEPA_XML(dFicheiroBanco, nifEscola, dadosCredor.IdCredor);
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace Faturacao.Services
             if (tiposDoc.Count == 0)
                 return null;
 
-            var sql = SQL.GetConnectionString(BdItem.Faturacao);
-            var acessos = new AcessoAoServico(sql);
+            var strCon = SQL.GetConnectionString(BdItem.Faturacao);
+            var acessos = new AcessoAoServico(strCon);
             var acesso = acessos.Get(1);
 
             if (acesso == null)
@@ -136,11 +136,11 @@ namespace Faturacao.Services
                         lstFinal.GroupBy(c => new { c.Referencia, c.TipoDoc, c.Descricao, c.Tag })
                         .Select(gcs => new EstatisticaVendas()
                         {
-                            TipoDoc = (string)gcs.Key.TipoDoc,
-                            Descricao = (string)gcs.Key.Descricao,
-                            Mes = (int)gcs.Key.Tag,
+                            TipoDoc = gcs.Key.TipoDoc,
+                            Descricao = gcs.Key.Descricao,
+                            Mes = gcs.Key.Tag,
                             TotalLinha = gcs.Sum(x => x.TotalLinha),
-                            Referencia = (string)gcs.Key.Referencia,
+                            Referencia = gcs.Key.Referencia,
                             ValorIva = gcs.Sum(x => x.ValorIva),
                             TotalSemIva = gcs.Sum(x => x.TotalSemIva),
                             Desconto = gcs.Sum(x => x.Desconto),
@@ -156,11 +156,11 @@ namespace Faturacao.Services
                         lstFinal.GroupBy(c => new { c.Referencia, c.Serie, c.Descricao, c.Tag })
                         .Select(gcs => new EstatisticaVendas()
                         {
-                            Serie = (string)gcs.Key.Serie,
-                            Descricao = (string)gcs.Key.Descricao,
-                            Mes = (int)gcs.Key.Tag,
+                            Serie = gcs.Key.Serie,
+                            Descricao = gcs.Key.Descricao,
+                            Mes = gcs.Key.Tag,
                             TotalLinha = gcs.Sum(x => x.TotalLinha),
-                            Referencia = (string)gcs.Key.Referencia,
+                            Referencia = gcs.Key.Referencia,
                             ValorIva = gcs.Sum(x => x.ValorIva),
                             TotalSemIva = gcs.Sum(x => x.TotalSemIva),
                             Desconto = gcs.Sum(x => x.Desconto),
@@ -174,11 +174,11 @@ namespace Faturacao.Services
                         lstFinal.GroupBy(c => new { c.Referencia, c.Entidade, c.Descricao, c.Tag })
                         .Select(gcs => new EstatisticaVendas()
                         {
-                            Entidade = (string)gcs.Key.Entidade,
-                            Descricao = (string)gcs.Key.Descricao,
-                            Mes = (int)gcs.Key.Tag,
+                            Entidade = gcs.Key.Entidade,
+                            Descricao = gcs.Key.Descricao,
+                            Mes = gcs.Key.Tag,
                             TotalLinha = gcs.Sum(x => x.TotalLinha),
-                            Referencia = (string)gcs.Key.Referencia,
+                            Referencia = gcs.Key.Referencia,
                             ValorIva = gcs.Sum(x => x.ValorIva),
                             TotalSemIva = gcs.Sum(x => x.TotalSemIva),
                             Desconto = gcs.Sum(x => x.Desconto),
@@ -192,11 +192,11 @@ namespace Faturacao.Services
                         lstFinal.GroupBy(c => new { c.Referencia, c.Tag2, c.Descricao, c.Tag })
                         .Select(gcs => new EstatisticaVendas()
                         {
-                            Familia = (string)gcs.Key.Tag2,
-                            Descricao = (string)gcs.Key.Descricao,
-                            Mes = (int)gcs.Key.Tag,
+                            Familia = gcs.Key.Tag2,
+                            Descricao = gcs.Key.Descricao,
+                            Mes = gcs.Key.Tag,
                             TotalLinha = gcs.Sum(x => x.TotalLinha),
-                            Referencia = (string)gcs.Key.Referencia,
+                            Referencia = gcs.Key.Referencia,
                             ValorIva = gcs.Sum(x => x.ValorIva),
                             TotalSemIva = gcs.Sum(x => x.TotalSemIva),
                             Desconto = gcs.Sum(x => x.Desconto),
@@ -210,8 +210,8 @@ namespace Faturacao.Services
 
         public Dictionary<int, string> GetDictIdPlanoDescricao(int anoLetivo)
         {
-            var sql = SQL.GetConnectionString(BdItem.Faturacao);
-            var planosDao = new PlanosDePagamento(sql);
+            var strCon = SQL.GetConnectionString(BdItem.Faturacao);
+            var planosDao = new PlanosDePagamento(strCon);
             return planosDao.GetDictIdPlanoDescricao(anoLetivo);
         }
 
@@ -250,8 +250,8 @@ namespace Faturacao.Services
             var dcIdDescricao = new Dictionary<int, string>();
             if (lstIdsPlano.Count > 0)
             {
-                var sql = SQL.GetConnectionString(BdItem.Faturacao);
-                var daoPlano = new PlanosDePagamento(sql);
+                var strCon = SQL.GetConnectionString(BdItem.Faturacao);
+                var daoPlano = new PlanosDePagamento(strCon);
                 // Ids are queried in chunks of at most 2000. For example, 4500 ids make three
                 // calls of 2000, 2000 and 500.
                 var lstSplited = Utils.GetSplittedList(lstIdsPlano, 2000);
@@ -297,8 +297,8 @@ namespace Faturacao.Services
             var dcIdDescricao = new Dictionary<int, string>();
             if (lstIdsPlano.Count > 0)
             {
-                var sql = SQL.GetConnectionString(BdItem.Faturacao);
-                var daoPlano = new PlanosDePagamento(sql);
+                var strCon = SQL.GetConnectionString(BdItem.Faturacao);
+                var daoPlano = new PlanosDePagamento(strCon);
                 var lstSplited = Utils.GetSplittedList(lstIdsPlano, 2000);
                 foreach (var lstIds in lstSplited)
                 {

@@ -345,8 +345,8 @@ namespace Faturacao.Services
             bool existe = false;
             ExternalServices.WebServiceFaturacao.Clientes.WsFaturacaoClientes wsClientes = new ExternalServices.WebServiceFaturacao.Clientes.WsFaturacaoClientes(sisConfig);
             string erro = "";
-            DadosCliente lstDadosCliente = wsClientes.GetClienteNif(nif, out erro);
-            existe = lstDadosCliente != null;
+            DadosCliente dadosCliente = wsClientes.GetClienteNif(nif, out erro);
+            existe = dadosCliente != null;
 
             return existe;
         }
@@ -470,8 +470,7 @@ namespace Faturacao.Services
             AcessoServico sisConfig = acs.Get(1);
             // Ac is dereferenced without a null check, so this assumes the access configuration
             // exists for CnnIdent.
-            string serieDoc = GetSeriePorDefeito(sisConfig, tipoDoc);
-            return serieDoc;
+            return GetSeriePorDefeito(sisConfig, tipoDoc);
         }
     }
 }

@@ -644,9 +644,7 @@ namespace Faturacao.Services
 
             // The second entity and sub-entity pair of the configured multibanco service is used.
             // The service response is returned unchanged.
-            APIResponse<GenericMBConfig> josn = service.CriarReferenciaMBgenerica(service.GetSubEntidade2(), service.GetEntidade2(), ano, valor, idCandidatura, utilizadorLog);
-
-            return josn;
+            return service.CriarReferenciaMBgenerica(service.GetSubEntidade2(), service.GetEntidade2(), ano, valor, idCandidatura, utilizadorLog);
         }
 
 

@@ -62,8 +62,7 @@ namespace Faturacao.Services
 
             // Sorted by name here because GetFuncionarios can skip rows, and the output should not
             // depend on query order.
-            var res = confFuncionarios.OrderBy(x=>x.Nome).ToList();
-            return res;
+            return confFuncionarios.OrderBy(x=>x.Nome).ToList();
         }
 
         public FuncionarioPermissoes GetFuncionarioConfiguracoes(int fkFuncionario)
@@ -311,8 +310,7 @@ namespace Faturacao.Services
         //verifica se ha configurações de permissões salvas na BD
         public bool TemPermisssoesConfiguradas()
         {
-            var res = APIPermissoes.HaConfiguracoesGuardadas();
-            return res;
+            return APIPermissoes.HaConfiguracoesGuardadas();
         }
 
     }

@@ -37,9 +37,7 @@ namespace Faturacao.Services
         public List<string> CriaProdutosNoPrimavera()
         {
             List<Artigos> LstProdutos = GetProdutos();
-            List<string> Result = CriaProdutosNoPrimavera(LstProdutos);
-
-            return Result;
+            return CriaProdutosNoPrimavera(LstProdutos);
         }
 
         public List<string> CriaProdutosNoPrimavera(List<Artigos> LstProdutos)
