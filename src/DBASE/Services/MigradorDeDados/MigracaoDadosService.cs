@@ -622,12 +622,12 @@ namespace Faturacao.DBASE.Services.MigradorDeDados
             var Dc = new Dictionary<int, int>();
 
             const string SQL = @"SELECT PK_IdentAluno,NumeroProcesso FROM I_IdentAluno";
-            var Dt = MilaLia.Core.SQL.Q(this.CnnIdent, SQL);
+            var Dt = InovarMais.Core.SQL.Q(this.CnnIdent, SQL);
 
             foreach (System.Data.DataRow Dr in Dt.Rows)
             {
-                var PK_IdentAluno = MilaLia.Core.Extensions.Data.DataRows.Try(Dr, "PK_IdentAluno", 0);
-                var NumeroProcesso = MilaLia.Core.Extensions.Data.DataRows.Try(Dr, "NumeroProcesso", 0);
+                var PK_IdentAluno = InovarMais.Core.Extensions.Data.DataRows.Try(Dr, "PK_IdentAluno", 0);
+                var NumeroProcesso = InovarMais.Core.Extensions.Data.DataRows.Try(Dr, "NumeroProcesso", 0);
 
                 // When student keys repeat, the first process number read is kept.
                 if (!Dc.ContainsKey(PK_IdentAluno))
@@ -646,11 +646,11 @@ namespace Faturacao.DBASE.Services.MigradorDeDados
         {
             if (Acesso.Nif == NIFMocambique && !string.IsNullOrEmpty(TipoDocExterno))
             {
-                var FastTipoDoc = new List<string> { "FAC", "FAR", "FAP" };
+                var FATipoDoc = new List<string> { "FAC", "FAR", "FAP" };
                 var NCTipoDoc = new List<string> { "NCR" };
                 var RETipoDoc = new List<string> { "REC" };
 
-                if (FastTipoDoc.Contains(TipoDocExterno))
+                if (FATipoDoc.Contains(TipoDocExterno))
                     return "FA";
                 else if (NCTipoDoc.Contains(TipoDocExterno))
                     return "NC";

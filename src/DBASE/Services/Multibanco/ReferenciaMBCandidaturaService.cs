@@ -153,9 +153,9 @@ namespace Faturacao.DBASE.Services.Multibanco
         {
             using (var dbConn = DBFactory.Open())
             {
-                var refsPorPagar = dbConn.Where<ReferenciaMBCandidatura>(x => x.Referencia == referencia && x.IdDocumento != null && x.IdDocumento != "" && !x.Deleted).LastOrDefault();
+                var refPaga = dbConn.Where<ReferenciaMBCandidatura>(x => x.Referencia == referencia && x.IdDocumento != null && x.IdDocumento != "" && !x.Deleted).LastOrDefault();
                 
-                return refsPorPagar != null;
+                return refPaga != null;
             }
         }
 
