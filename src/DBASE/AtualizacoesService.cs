@@ -86,7 +86,7 @@ namespace Faturacao.DBASE
                         t.CodTipoDoc = t.Tipo; // forçar a coincidir o codigo documento com o tipo, pois estão diferentes em 99% das empresas
                 }
                 // This company gets a fixed set of document types that replaces any it had.
-                if (acesso.Nif == "600063500")
+                if (acesso.Nif == Faturacao.Services.FaturacaoService.NIFMocambique)
                 {
                     // Adicionar sempre os tipos de documento para esta empresa, pois foram alterados
                     acesso.TipoDocs.Clear();

@@ -17,8 +17,7 @@ namespace Faturacao.DBASE.Services
     {
         public AtividadePlanoAgenda SaveAtividade(AtividadePlanoAgenda info, string utilizador)
         {
-            var a = Save(info, utilizador);
-            return a;
+            return Save(info, utilizador);
         }
 
         /// <summary>
@@ -33,15 +32,13 @@ namespace Faturacao.DBASE.Services
 
         public AtividadePlanoAgenda GetAtividade(int id)
         {
-            var a = Get<AtividadePlanoAgenda>(id: id);
-            return a;
+            return Get<AtividadePlanoAgenda>(id: id);
 
         }
 
         public LogAtividadePlanoAgenda SaveLogAtividade(LogAtividadePlanoAgenda info, string utilizador)
         {
-            var a = Save(info, utilizador);
-            return a;
+            return Save(info, utilizador);
         }
 
         /// <summary>
@@ -78,7 +75,7 @@ namespace Faturacao.DBASE.Services
 
             // Only logs of type 2 that were applied (DataAplicacao set), ended without error, are
             // not deleted and belong to the given school year are returned, newest first.
-            const int tipo = 2;
+            const int tipo = (int)TipoLogAtividadePlano.Tipo.Remocao;
             using (IDbConnection conn = DBFactory.Open())
             {
                 var query = conn.Where<LogAtividadePlanoAgenda>(x => x.DataAplicacao != null && !x.Deleted && x.Tipo == tipo && x.AnoLetivo == anoLetivo && x.Erro == false);
@@ -90,11 +87,9 @@ namespace Faturacao.DBASE.Services
 
         public List<ConfigAtividadePlano> GetConfAtividadesPlano(int anoletivo)
         {
-            var lstConfs = new List<ConfigAtividadePlano>();
             using (IDbConnection conn = DBFactory.Open())
             {
-                lstConfs = conn.Where<ConfigAtividadePlano>(x => x.AnoLetivo == anoletivo);
-                return lstConfs;
+                return conn.Where<ConfigAtividadePlano>(x => x.AnoLetivo == anoletivo);
             }
 
         }
@@ -229,8 +224,7 @@ namespace Faturacao.DBASE.Services
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.FirstOrDefault<ConfigAtividadePlano>(x => x.AnoLetivo == anoletivo && x.FkAtividade == fkAtividade);
-                return query;
+                return conn.FirstOrDefault<ConfigAtividadePlano>(x => x.AnoLetivo == anoletivo && x.FkAtividade == fkAtividade);
             }
 
         }
@@ -266,8 +260,7 @@ namespace Faturacao.DBASE.Services
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.Where<PlanoAtividadesRepeticoes>(x => x.FkPlano == fkPlano);
-                return query;
+                return conn.Where<PlanoAtividadesRepeticoes>(x => x.FkPlano == fkPlano);
             }
         }
 
@@ -305,8 +298,7 @@ namespace Faturacao.DBASE.Services
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.FirstOrDefault<PlanoAtividadesRepeticoes>(x => x.FkPlano == fkPlano && x.NumRepeticoes == numRepeticoes);
-                return query;
+                return conn.FirstOrDefault<PlanoAtividadesRepeticoes>(x => x.FkPlano == fkPlano && x.NumRepeticoes == numRepeticoes);
             }
         }
 

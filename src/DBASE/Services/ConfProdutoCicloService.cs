@@ -18,8 +18,7 @@ namespace Faturacao.DBASE.Services
 
         public ConfProdutoCiclo GetId(int Id)
         {
-            var p = Get<ConfProdutoCiclo>(Id);
-            return p;
+            return Get<ConfProdutoCiclo>(Id);
         }
 
         public bool ExisteNivel(int ID, int IdNivel, long IdSIGE, AgrupamentoRefeicoesSIGE agrupamento)
@@ -44,8 +43,7 @@ namespace Faturacao.DBASE.Services
 
         public ConfProdutoCiclo SaveConf(ConfProdutoCiclo p, string Utilizador)
         {
-            var p1 = Save(p, Utilizador);
-            return p1;
+            return Save(p, Utilizador);
         }
 
         public List<ConfProdutoCiclo> GetAll()

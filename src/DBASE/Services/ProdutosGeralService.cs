@@ -18,15 +18,13 @@ namespace Faturacao.DBASE.Services
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.Where<TipoTaxaDesconto>(x => x.AnoLetivo == anoLetivo);
-                return query;
+                return conn.Where<TipoTaxaDesconto>(x => x.AnoLetivo == anoLetivo);
             }
         }
 
         public TipoTaxaDesconto SaveTipoTaxaDesconto(TipoTaxaDesconto info, string utilizador)
         {
-            var a = Save(info, utilizador);
-            return a;
+            return Save(info, utilizador);
         }
 
         public void SaveTipoTaxaDesconto(List<TipoTaxaDesconto> lstInfo, string utilizador)
@@ -39,8 +37,7 @@ namespace Faturacao.DBASE.Services
 
         public TipoTaxaDesconto GetTipoTaxasDescontos(int id)
         {
-            var a = Get<TipoTaxaDesconto>(id);
-            return a;
+            return Get<TipoTaxaDesconto>(id);
         }
 
         /// <summary>
@@ -50,16 +47,14 @@ namespace Faturacao.DBASE.Services
         /// <returns></returns>
         public LancTipoMultiProduto GetLancTipoMultiProduto(int id)
         {
-            var a = Get<LancTipoMultiProduto>(id);
-            return a;
+            return Get<LancTipoMultiProduto>(id);
         }
 
         public LancTipoMultiProduto GetLancTipoMultiProduto(int anoletivo, string descricao)
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.FirstOrDefault<LancTipoMultiProduto>(x => x.AnoLetivo == anoletivo && x.Descricao == descricao);
-                return query;
+                return conn.FirstOrDefault<LancTipoMultiProduto>(x => x.AnoLetivo == anoletivo && x.Descricao == descricao);
             }
         }
 
@@ -134,8 +129,7 @@ namespace Faturacao.DBASE.Services
         {
             using (IDbConnection conn = DBFactory.Open())
             {
-                var query = conn.FirstOrDefault<LinhasTipoMultiProduto>(x => x.IdProduto == idProduto && x.IdLancTipo == idLancTipo);
-                return query;
+                return conn.FirstOrDefault<LinhasTipoMultiProduto>(x => x.IdProduto == idProduto && x.IdLancTipo == idLancTipo);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Faturacao.API.V1;
 using Faturacao.DBASE.Models.Agenda;
 using Faturacao.DBASE.Models.Documentos;
+using Faturacao.DBASE.Models.Gerais.enums;
 using Faturacao.ExternalServices.Domain;
 using ServiceStack.OrmLite;
 
@@ -152,7 +153,7 @@ namespace Faturacao.DBASE.Services.Agendas
                         || faturadas.Exists(x => x.IdProduto == li.IdProduto && x.DataFaturacaoEsperada == li.DataFaturacaoEsperada))
                         continue;
                     if (responsaveis.Count == 0)
-                        CriaLinhaPlano(agenda, idPlano, li, 0, 100, utilizador);
+                        CriaLinhaPlano(agenda, idPlano, li, (int)TiposResponsaveis.Aluno, 100, utilizador);
                     foreach (var resp in responsaveis)
                         CriaLinhaPlano(agenda, idPlano, li, resp.Id, resp.ContribuicaoPerc, utilizador);
                 }

@@ -79,8 +79,7 @@ namespace Faturacao.DBASE.Services.Multibanco
                 // types.
                 if (temp == null)
                     return default;
-                T tIfThenpayMBConfig = ServiceStack.Text.JsonSerializer.DeserializeFromString<T>(temp.JsonModel);
-                return tIfThenpayMBConfig;
+                return ServiceStack.Text.JsonSerializer.DeserializeFromString<T>(temp.JsonModel);
             }
         }
 
@@ -93,8 +92,7 @@ namespace Faturacao.DBASE.Services.Multibanco
                 ConfigMultibanco temp     = Db.Where<ConfigMultibanco>(x => x.Classname == classname).FirstOrDefault();
                 if (temp == null)
                     return default;
-                T tIfThenpayMBConfig = ServiceStack.Text.JsonSerializer.DeserializeFromString<T>(temp.JsonModel);
-                return tIfThenpayMBConfig;
+                return ServiceStack.Text.JsonSerializer.DeserializeFromString<T>(temp.JsonModel);
             }
         }
 
@@ -102,8 +100,7 @@ namespace Faturacao.DBASE.Services.Multibanco
         {
             using (IDbConnection Db = DBFactory.Open())
             {
-                ConfigMultibanco temp = Db.Where<ConfigMultibanco>(x => x.Classname == classname).FirstOrDefault();
-                return temp;
+                return Db.Where<ConfigMultibanco>(x => x.Classname == classname).FirstOrDefault();
             }
         }
 
@@ -121,9 +118,7 @@ namespace Faturacao.DBASE.Services.Multibanco
             // exception.
             if (!dictDefServices.ContainsKey(temp.Servicename))
                 return null;
-            var servico = dictDefServices[temp.Servicename];
-
-            return servico;
+            return dictDefServices[temp.Servicename];
         }
 
         /// <summary>
