@@ -104,7 +104,7 @@ public class NotasPagamentoService
 			};
 			// The date comes from the credit note, while id, entity, series and number come from
 			// the sales document; DataDocumento.Value throws when that date is null.
-			NotaPagamento nota = new NotaPagamento(documentoVenda.ExternalIDdoc, documentoNC.DataDocumento.Value, vTotalMBNota, documentoVenda.NomeEntidade, documentoVenda.GetDescricaoDoc(), documentoVenda.CodEntidade, documentoVenda.TipoDocExternal, documentoVenda.Serie, documentoVenda.Numero, documentoVenda.NIFEntidade, documentoVenda.CreatedOn, BRARATIXHelper.EntidadeDaData1(), referencia, lstDocumentos);
+			NotaPagamento nota = new NotaPagamento(documentoVenda.ExternalIDdoc, documentoNC.DataDocumento.Value, vTotalMBNota, documentoVenda.NomeEntidade, documentoVenda.GetDescricaoDoc(), documentoVenda.CodEntidade, documentoVenda.TipoDocExternal, documentoVenda.Serie, documentoVenda.Numero, documentoVenda.NIFEntidade, documentoVenda.CreatedOn, BRARATIXHelper.EntidadeMultibanco(), referencia, lstDocumentos);
 			res.Add(nota);
 		}
 		return res;

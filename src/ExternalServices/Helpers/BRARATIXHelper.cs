@@ -10,7 +10,7 @@ namespace Faturacao.ExternalServices.Helpers
         /// <summary>
         /// A entidade Multibanco do serviço de referências ativo; vazia quando nenhum está ativo
         /// </summary>
-        public static string EntidadeDaData1()
+        public static string EntidadeMultibanco()
         {
             var servico = new ConfigMultibancoService().GetService();
             return servico == null ? "" : servico.GetEntidade();
