@@ -79,7 +79,7 @@ namespace Faturacao.ExternalServices.Multibanco
             {
                 try
                 {
-                    SaveReferencia(result.Result, "", dataDoc, idDoc, serieDoc, (double)valorDoc, numeroDoc, _conf.Entidade, utilizadorLog);
+                    SaveReferencia(result.Result, "", dataDoc, idDoc, serieDoc, valorDoc, numeroDoc, _conf.Entidade, utilizadorLog);
                     return new APIResponse<string>(result.Result, true, result.Message, "", System.Net.HttpStatusCode.OK);
                 }
                 catch(Exception e)
@@ -108,12 +108,12 @@ namespace Faturacao.ExternalServices.Multibanco
                 taxaMulta = multaQuebrar.Taxa;
             }
 
-            decimal vinteeCinco = 100;
+            decimal cem = 100;
             decimal valor = (decimal)valorDoc;
 
-            // Despite its name the divisor is 100, so Taxa is a percentage: a rate of 5 on 200.00
+            // The divisor is 100, so Taxa is a percentage: a rate of 5 on 200.00
             // gives 210.00.
-            decimal valorPagampentoMBComMulta = taxaMulta == 0 ? valor : (1 + (taxaMulta / vinteeCinco)) * valor;
+            decimal valorPagampentoMBComMulta = taxaMulta == 0 ? valor : (1 + (taxaMulta / cem)) * valor;
             valorPagampentoMBComMulta = Faturacao.Helpers.Utils.Arredonda(valorPagampentoMBComMulta, 2);
 
             // save
@@ -230,8 +230,7 @@ namespace Faturacao.ExternalServices.Multibanco
                     String str1 = new string(refC.Take(3).ToArray());
                     String str2 = new string((refC.Skip(3)).Take(3).ToArray());
                     String str3 = new string((refC.Skip(6)).Take(3).ToArray());
-                    string refStr = string.Join(" ", str1, str2, str3);
-                    valor.Referencia = refStr;
+                    valor.Referencia = string.Join(" ", str1, str2, str3);
                 }
             }
 
@@ -453,7 +452,7 @@ namespace Faturacao.ExternalServices.Multibanco
 
 
                 Generator _generator = new Generator();
-                Generator.GeneratorResult result = _generator.Generate(entidade, subEntidade, ultNumero.ToString(), (decimal)valorDecimal);
+                Generator.GeneratorResult result = _generator.Generate(entidade, subEntidade, ultNumero.ToString(), valorDecimal);
 
                 if (result.Success)
                 {

@@ -53,19 +53,19 @@ namespace Faturacao.ExternalServices.Domain.SAGE
             // Tipo 0.
             if (Description.ToUpper().Contains("CHEQUE"))
             {
-                m.Tipo = 1;
+                m.Tipo = (int)ModosPagamento.SIGE.ModoPagamentoTipos.Cheque;
             }
             else if (Description.ToUpper().Contains("TRANSFERÊNCIA BANCÁRIA"))
             {
-                m.Tipo = 7;
+                m.Tipo = (int)ModosPagamento.SIGE.ModoPagamentoTipos.TransferenciaBancaria;
             }
             else if (Description.ToUpper().Contains("MB WAY"))
             {
-                m.Tipo = 11;
+                m.Tipo = (int)ModosPagamento.SIGE.ModoPagamentoTipos.MBWay;
             }
             else if (Description.ToUpper().Contains("MULTIBANCO"))
             {
-                m.Tipo = 2;
+                m.Tipo = (int)ModosPagamento.SIGE.ModoPagamentoTipos.MB;
             }
             return m;
         }
