@@ -41,8 +41,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                AgendaPagamento Item = session.GetById<AgendaPagamento>(idAgenda);
-                return Item;
+                return session.GetById<AgendaPagamento>(idAgenda);
             }
         }
 
@@ -63,8 +62,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                AgendaPagamento Item = session.GetByQuery<AgendaPagamento>(x => x.AnoLetivo == anoLetivo && x.IdAluno == idAluno);
-                return Item;
+                return session.GetByQuery<AgendaPagamento>(x => x.AnoLetivo == anoLetivo && x.IdAluno == idAluno);
             }
         }
 
@@ -81,8 +79,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                AgendaPagamento Item = session.GetByQuery<AgendaPagamento>(r => r.AnoLetivo == anoLetivo && r.NIF == Nif);
-                return Item;
+                return session.GetByQuery<AgendaPagamento>(r => r.AnoLetivo == anoLetivo && r.NIF == Nif);
             }
         }
 
@@ -96,8 +93,7 @@ namespace Faturacao.API.V1
             using (var session = DB.GetSession())
             {
                 List<AgendaPagamento> L = session.Query<AgendaPagamento>().ToList();
-                var query = (from x in L select x.IdAluno).Distinct().ToList();
-                return query;
+                return (from x in L select x.IdAluno).Distinct().ToList();
             }
         }
 
@@ -360,24 +356,20 @@ namespace Faturacao.API.V1
         /// <summary>
         /// Verifica se ha alguma linha da Agenda que é de um determinado plano e que ainda não tenha fatura
         /// </summary>
-        public bool EstePlanoTemWelroVioestaAgenda(AgendaPagamento Ag, int IdPlano)
+        public bool EstePlanoEstaFaturadoNestaAgenda(AgendaPagamento Ag, int IdPlano)
         {
             // Returns true when no line of the plan is left without an invoice, including when the
             // plan has no lines at all.
-            bool HasPlano = Ag.LinhasAgenda.Exists(x => x.IdPlano == IdPlano && string.IsNullOrEmpty(x.Fatura));
-
-            return !HasPlano;
+            return !Ag.LinhasAgenda.Exists(x => x.IdPlano == IdPlano && string.IsNullOrEmpty(x.Fatura));
         }
 
         /// <summary>
         /// Verifica se todas as linhas da Agenda que são de um determinado plano tem faturas associadas
         /// </summary>
-        public bool TodasAsLinhasDestePlanoTemWelroVioestaAgenda(AgendaPagamento Ag, int IdPlano)
+        public bool TodasAsLinhasDestePlanoTemFaturaNestaAgenda(AgendaPagamento Ag, int IdPlano)
         {
             // Only this plan's lines are looked at. A plan with no lines in the agenda makes it true.
-            bool AllHaveFatura = Ag.LinhasAgenda.Where(x => x.IdPlano == IdPlano).All(x => !string.IsNullOrEmpty(x.Fatura));
-
-            return AllHaveFatura;
+            return Ag.LinhasAgenda.Where(x => x.IdPlano == IdPlano).All(x => !string.IsNullOrEmpty(x.Fatura));
         }
 
         /// <summary>
@@ -430,9 +422,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                List<AgendaPagamento> Lstmp = session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno).ToList();
-
-                return Lstmp;
+                return session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno).ToList();
             }
         }
 
@@ -440,9 +430,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                List<AgendaPagamento> Lstmp = session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno && x.AnoLetivo == AnoLetivo).ToList();
-
-                return Lstmp;
+                return session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno && x.AnoLetivo == AnoLetivo).ToList();
             }
         }
 
@@ -1598,7 +1586,7 @@ namespace Faturacao.API.V1
             LstDocs = LstDocs.OrderBy(x => x.DataUltimaActualizacao).ToList();
 
             List<string> LTiposDoc = new List<string>() { "FA", "FR" };
-            if (NIFEscola == "600063500")
+            if (NIFEscola == FaturacaoService.NIFMocambique)
                 LTiposDoc = new List<string>() { "FAC", "FAR" };
             // Only invoices of the given types that are not cancelled and carry no VAT total are
             // candidates.
