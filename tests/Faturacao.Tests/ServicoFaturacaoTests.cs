@@ -156,7 +156,7 @@ namespace Faturacao.Tests
                 sessao.Insert(new Artigos { Referencia = "PR0001", Descricao = "Propina mensal" });
             Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C1", ["Nome"] = "Ana", ["Nif"] = "245678901", ["NumProcesso"] = "1021" });
             Servico.Clientes.Add(new JObject { ["CodEntidade"] = "C2", ["Nome"] = "Rui", ["Nif"] = "256789012", ["NumProcesso"] = "1034" });
-            Servico.Artigos.Add(new JObject { ["Referencia"] = "PR0006", ["Descricao"] = "Multa" });
+            Servico.Artigos.Add(new JObject { ["Referencia"] = FaturacaoService.CODPRODUTO_MULTAS, ["Descricao"] = "Multa" });
             string d10 = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), d60 = DateTime.Today.AddDays(-60).ToString("yyyy-MM-dd");
             Servico.Documentos.AddRange(new[]
             {

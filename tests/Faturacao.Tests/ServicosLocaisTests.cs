@@ -80,7 +80,7 @@ namespace Faturacao.Tests
             srv.SaveLogAtividade(new LogAtividadePlanoAgenda(0, 2, 10, 6, "Rui", "13", "outro ano", TipoLogAtividadePlano.Tipo.Remocao, false, DateTime.Now, 2024), "ut");
 
             Assert.Equal(4, srv.GetLogsAtividade(DateTime.Today, DateTime.Today, 0).Count);
-            Assert.Equal("aplicado", srv.GetLogsAtividade(DateTime.Today.AddDays(-3), DateTime.Today, 1).Single().Descricao);
+            Assert.Equal("aplicado", srv.GetLogsAtividade(DateTime.Today.AddDays(-3), DateTime.Today, (int)TipoLogAtividadePlano.Tipo.Aplicacao).Single().Descricao);
             Assert.Empty(srv.GetLogsAtividade(DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-1), 0));
             Assert.Equal("removido", srv.GetLogsAtividadeTipoRemovido(2025).Single().Descricao);
         }

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Faturacao.Tests
 {
-    public class LojasLocaisTests
+    public class TabelasLocaisTests
     {
         [Fact]
         public void ProdutosGeral_TaxasDescontoEModelosMultiProdutoExpandidosEmLinhasDaAgenda()
